@@ -560,7 +560,7 @@ namespace InstallerCommon
         /// inside strings are left as they are. Example: {"a":1,"b":[2]} becomes { / tab "a":tab1,
         /// / tab "b":tab[ ... with a newline after each separator.
         /// </summary>
-        private static String FormatOutput(String jsonString)
+        internal static String FormatOutput(String jsonString)
         {
             var stringBuilder = new StringBuilder();
 

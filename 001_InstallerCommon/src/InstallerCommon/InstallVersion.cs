@@ -11,12 +11,14 @@ namespace InstallerCommon
     {
         private string installDataPath;
         private InstalledProgramData installedProgramData;
+        public int version;
 
         public InstallVersion(InstallerConfig installerConfig)
         {
             installDataPath = Path.Combine(installerConfig.systemPathProgram, installerConfig.programFilesX86FolderName, "install_data.json");
             // Read the system install data if it exist or load defaults
             installedProgramData = read_installed_data();
+            this.version = get_version();
         }
 
         public void set_version(string version)
@@ -24,6 +26,7 @@ namespace InstallerCommon
             // Throws NullReferenceException if the file held a null root or installInfo.
             installedProgramData.installInfo.installedVersion = version;
             save_installed_data();
+            this.version = get_version();
         }
 
         public int get_version()

@@ -14,6 +14,10 @@ namespace InstallerCommon
     /// </summary>
     public class UpgradeProduct
     {
+        public static class UPGRADE_RESULT
+        {
+            public const int OK = 1;
+        }
 
         /// <summary>
         /// Steps run in a fixed order: copy files, register the uninstaller, write tokens and
