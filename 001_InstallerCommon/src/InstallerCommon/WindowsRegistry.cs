@@ -56,10 +56,10 @@ namespace InstallerCommon
             }
 
             /// <summary>False, with value 0, when the value is absent or not a number.</summary>
-            public static bool windows_registry_read_int(RegistryHive hive, string subKeyPath, string valueName, Logger logger, out int value)
+            public static bool windows_registry_read_int(RegistryHive hive, string registry_subpath, string registry_value_name, Logger logger, out int value)
             {
                 value = 0;
-                object read = windows_registry_read(hive, subKeyPath, valueName, logger);
+                object read = windows_registry_read(hive, registry_subpath, registry_value_name, logger);
                 return read != null && int.TryParse(read.ToString(), out value);
             }
 

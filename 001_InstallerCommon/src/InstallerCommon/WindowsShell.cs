@@ -7,20 +7,17 @@ namespace InstallerCommon
     {
         /// <summary>
         /// Writes the shortcut lnkName to target into each of the given folders (Desktop, Start
-        /// Menu, Startup), through the Windows Script Host shell. Where that shell is absent, or a
-        /// folder is empty, no shortcut is written.
+        /// Menu, Startup), through the Windows Script Host shell. An empty folder gets none.
         /// </summary>
         public static void create_shortcuts(string lnkName, string description, string target, string desktopDir, string startMenuDir, string startupDir)
         {
-            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
-            if (shellType == null || target == null)
-                return;
-
-            dynamic shell = Activator.CreateInstance(shellType);
+            dynamic shell = null;
             foreach (string folder in new string[] { desktopDir, startMenuDir, startupDir })
             {
-                if (string.IsNullOrEmpty(folder))
+                if (string.IsNullOrEmpty(folder) || target == null)
                     continue;
+                if (shell == null)
+                    shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                 dynamic shortcut = shell.CreateShortcut(Path.Combine(folder, lnkName));
                 shortcut.TargetPath = target;
                 shortcut.WorkingDirectory = Path.GetDirectoryName(target);

@@ -1,5 +1,4 @@
 using Lanvanix;
-using Lanvanix.Api;
 using ValmeLor.support;
 using System;
 using System.Collections;

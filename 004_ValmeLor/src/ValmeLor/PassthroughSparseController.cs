@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using ValmeLor.support;
-using TimeoutManager;
 
 namespace ValmeLor
 {

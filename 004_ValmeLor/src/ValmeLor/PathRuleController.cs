@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ValmeLor.support;
-using TimeoutManager;
 
 namespace ValmeLor
 {
@@ -206,7 +205,7 @@ namespace ValmeLor
                 // Empty parts are skipped but idx still advances, so a leading or doubled
                 // backslash leaves a null slot in the array, and a trailing backslash does not add
                 // one.
-                string[] dir_parts = this.path.ToLower().Split('\\');
+                string[] dir_parts = this.path.ToLower().TrimStart('/').Split('\\', '/');
                 for (int idx = 0; idx < dir_parts.Length; idx++)
                 {
                     if (dir_parts[idx] != "")
@@ -240,7 +239,7 @@ namespace ValmeLor
         /// </summary>
         public static SyncFolderRule get_path_rule(string local_path)
         {
-            string[] path_parts = local_path.ToLower().Split('\\');
+            string[] path_parts = local_path.ToLower().TrimStart('/').Split('\\', '/');
 
             ArrayList matching_paths = new ArrayList();
 

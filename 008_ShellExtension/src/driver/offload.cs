@@ -15,7 +15,6 @@ using System.Net.Sockets;
 using WinForms = System.Windows.Forms;
 
 using Badge = ShellExtension.controllers.badge;
-using Command = ShellExtension.controllers.command_window;
 
 using System.Collections;
 

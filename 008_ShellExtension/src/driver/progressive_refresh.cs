@@ -232,7 +232,7 @@ namespace ShellExtension.driver
                 // Throws if "daemon.drive.url" was never set through update_config.
                 var space_refresh_result = Lanvanix.Util.SyncSpaceRefresh.SpaceRefresh(
                     (string)_config["daemon.drive.url"],
-                    folder_path);
+                    folder_path, false);
                 total_time.Stop();
 
                 if (space_refresh_result == false)

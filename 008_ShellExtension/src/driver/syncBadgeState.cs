@@ -15,7 +15,6 @@ using Badge = ShellExtension.controllers.badge;
 
 using System.Collections;
 
-using Url = ShellExtension.util.url;
 using System.Threading;
 using System.Threading.Tasks;
 

@@ -10,7 +10,7 @@ using System.Net;
 
 using welderix.Util;
 
-using ShellExtension.ui.loader;
+using static ShellExtension.ui.loader;
 using ShellExtension.services;
 using ShellExtension.ui.confirm_window;
 using SharpRaven.Data;

@@ -4,13 +4,12 @@ using System.Collections;
 using System.IO;
 using System.Runtime.InteropServices;
 
-using ShellExtension.ui.loader;
+using static ShellExtension.ui.loader;
 using ShellExtension.services;
 using ShellExtension.driver;
 using ShellExtension.controllers;
 using ShellExtension.models;
 using ShellExtension.ui.confirm_window;
-using Lanvanix.Transport;
 using Lanvanix.Util;
 using welderix.Util;
 using SharpRaven.Data;
@@ -61,7 +60,7 @@ namespace ShellExtension.handlers
 
             // For each mounted drive whose root starts the path, the file and every parent up to
             // the root are notified. For example, D:\a\b.txt sends D:\a\b.txt, D:\a, then D:\.
-            foreach (string drive in drives)
+            foreach (string drive in drives.values.Keys)
             {
                 // if the drive letter is in the path (D:\\)
                 string path = file_path;

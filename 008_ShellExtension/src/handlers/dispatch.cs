@@ -9,10 +9,9 @@ using System.IO;
 
 using welderix.Util;
 
-using ShellExtension.ui.loader;
+using static ShellExtension.ui.loader;
 using ShellExtension.models;
 using ShellExtension.services;
-using ShellExtension.configuration;
 using SharpRaven.Data;
 
 
@@ -170,6 +169,13 @@ namespace ShellExtension.handlers
                         case "Refresh":
                         {
                             Refresh.refresh(paths);
+                        }
+                        break;
+
+                        case "Delete":
+                        {
+                            // Shows the confirm dialog; the delete runs once the user confirms.
+                            Delete.confirm_delete(paths);
                         }
                         break;
 

@@ -12,7 +12,6 @@ using System.Threading;
 using System.Reflection;
 using System.Net;
 using System.Security.Cryptography;
-using teams.ui.loader;
 using teams.ui.app_session_window;
 
 using teams.handlers.view_handlers;
@@ -28,7 +27,6 @@ using SharpRaven.Data;
 using System.Dynamic;
 
 using Lanvanix.Util;
-using Lanvanix.Protocol;
 using InstallerCommon;
 
 namespace teams.controllers
@@ -239,6 +237,7 @@ namespace teams.controllers
             sync_menu_config["daemon.sync.log.path"] = sync_log_path;
             sync_menu_config["daemon.sync.dist.path"] = sync_dist_path;
             sync_menu_config["util.mf.server.url"] = infinityServceHttpUri;
+            sync_menu_config["windows.gateway.registry.key"] = $@"{installer.registryAppGuidKey}\{Product.Package.BuildConfig.welderix_dist_build_product_gateway_guid}";
             teams.handlers.view_handlers.sync_menu.update_config(sync_menu_config);
 
             Dictionary<string, string> virtualDrive_config = new Dictionary<string, string>();
@@ -534,12 +533,12 @@ namespace teams.controllers
             build_nbr = 0;
             try
             {
-                Dictionary<string, List<teams.models.FolderProcessing.ChildFile>> files_dictionary = new Dictionary<string, List<teams.models.FolderProcessing.ChildFile>>();
+                Dictionary<string, List<InstallerCommon.FolderProcessing.ChildFile>> files_dictionary = new Dictionary<string, List<InstallerCommon.FolderProcessing.ChildFile>>();
 
-                teams.models.FolderProcessing fp = new teams.models.FolderProcessing(product_application_folder_path);
+                InstallerCommon.FolderProcessing fp = new InstallerCommon.FolderProcessing(product_application_folder_path);
                 fp.get_children(true, files_dictionary);
 
-                foreach (teams.models.FolderProcessing folder in fp.children_folders)
+                foreach (InstallerCommon.FolderProcessing folder in fp.children_folders)
                 {
                     // A folder name that is not a number within Int16 range throws. That ends the
                     // scan, keeping the highest build found so far, and is reported below.

@@ -144,7 +144,7 @@ namespace teams.dispatch
                             // post to a new thread to open UI
                             System.Threading.ThreadStart startup_main_method = () =>
                             {
-                                string product_id = teams.Product.Package.BuildConfig.welderix_dist_build_product_id;
+                                string product_id = Product.Package.BuildConfig.welderix_dist_build_product_id;
                                 string msg = String.Format("\r\n\r\nDuplicate {0} opened. The duplicate will exit and this existing instance will show the UI if it is minimized.", product_id); ;
                                 ((logger)App.runtime.services["logger"]).log(msg);
 

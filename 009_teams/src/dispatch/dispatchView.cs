@@ -9,7 +9,7 @@ using teams.ui;
 using teams.workers;
 using System.Diagnostics;
 using Microsoft.Win32;
-using teams.Product.Package;
+using Product.Package;
 using System.Threading.Tasks;
 
 namespace teams.dispatch

@@ -22,6 +22,9 @@ namespace teams.ui
         /// <summary>Class. Represents a single instance of a dialog that currently exists in the system with all of its associated transactional information.</summary>
         public class dialog_instance
         {
+            /// <summary>Values of processing_status while a view waits for input or for its controller.</summary>
+            public enum DIALOG_INPUT_STATUS { READY = 0, PROCESSING = 1 }
+
             /// <summary>
             /// A new instance starts unfinished, unsuccessful, with status 0 and no close callback.
             /// The owning window fills in the results and callbacks.

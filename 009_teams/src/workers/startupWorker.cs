@@ -12,9 +12,7 @@ using System.Threading.Tasks;
 using System.Net.Sockets;
 using System.Net;
 using teams.services;
-using teams.services.windows_support;
 using teams.controllers;
-using teams.services.idle_service;
 using Microsoft.Win32;
 
 namespace teams.workers

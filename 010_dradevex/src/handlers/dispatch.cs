@@ -1,5 +1,5 @@
 using System;
-using dradevex.ui.loader;
+using static dradevex.ui.loader;
 using System.Diagnostics;
 using InstallerCommon;
 using dradevex.controllers;

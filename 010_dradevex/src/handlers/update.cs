@@ -11,6 +11,7 @@ using welderix.Util;
 using Lanvanix.Util;
 
 using InstallerCommon;
+using Logger = InstallerCommon.Logger;
 
 using dradevex.controllers;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using drive_repair.initialize;
 using drive_repair.controllers;
 using System.Windows.Threading;
 using drive_repair.handlers;

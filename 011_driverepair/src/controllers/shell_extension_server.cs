@@ -1,7 +1,6 @@
 using System;
 using System.Web.Script.Serialization;
 using Microsoft.Win32;
-using drive_repair.initialize;
 
 namespace drive_repair.controllers
 {

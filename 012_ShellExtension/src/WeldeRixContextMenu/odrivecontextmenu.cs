@@ -23,7 +23,7 @@ namespace ShellExtension.WeldeRixContextMenu
     [COMServerAssociation(AssociationType.Class, @"Directory\Background")]
     [COMServerAssociation(AssociationType.AllFilesAndFolders)]
     [COMServerAssociation(AssociationType.AllFiles)]
-    class odrivecontextmenu : SharpContextMenu
+    public class odrivecontextmenu : SharpContextMenu
     {
         /// <summary>
         /// Filled by CanShowMenu and read by CreateMenu. Null means no menu is built.

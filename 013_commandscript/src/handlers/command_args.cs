@@ -74,9 +74,17 @@ namespace command_script.handlers
             Process[] processes = Process.GetProcesses();
             foreach (Process p in processes)
             {
-                if (p.ProcessName == process_name)
+                // A process that exits meanwhile has no name to read and is skipped.
+                try
                 {
-                    process_to_stop.Add(p);
+                    if (p.ProcessName == process_name)
+                    {
+                        process_to_stop.Add(p);
+                    }
+                }
+                catch
+                {
+                    continue;
                 }
             }
 

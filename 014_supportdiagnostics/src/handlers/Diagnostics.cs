@@ -1,10 +1,8 @@
 using Infinity.Util;
 using InstallerCommon;
-using InstallerCommon.InstallerOperations;
-using InstallerCommon.WindowsRegistry;
+using static InstallerCommon.WindowsRegistry;
 using Product.Package;
 using support_diagnostics.controllers;
-using support_diagnostics.models;
 using Lanvanix.Util;
 using System;
 using System.Collections;
@@ -18,7 +16,6 @@ using System.Web.Script.Serialization;
 using welderix.Util;
 using Microsoft.Win32;
 using SharpRaven.Data;
-using support_diagnostics.util;
 
 namespace support_diagnostics.handlers
 {
@@ -601,7 +598,7 @@ namespace support_diagnostics.handlers
         // The default JavaScriptSerializer length limit would throw on large daemon replies, so
         // the limit is raised to the maximum.
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncGateways));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncGateways));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Gateways /sync/v2/sync_gateway:\r\n{0}", (object)_strJson));
@@ -652,7 +649,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncFolders = Lanvanix.Util.SyncFolder.GetSyncFolders(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncFolders));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncFolders));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Folders /sync/v2/sync_folder:\r\n{0}", (object)_strJson));
@@ -702,7 +699,7 @@ namespace support_diagnostics.handlers
         Dictionary<string, object> _syncProgress= SyncProgress.GetSyncProgress(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncProgress));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncProgress));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("{0} /sync/v2/sync_progress:\r\n{1}", msgSubject, (object)_strJson));
@@ -748,7 +745,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncPending = SyncPending.GetSyncPending(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncPending));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncPending));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("{0} /sync/v2/sync_pending:\r\n{1}", msgSubject, (object)_strJson));
@@ -794,7 +791,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncFailure= SyncFailure.GetSyncFailure(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncFailure));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncFailure));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("{0} /sync/v2/sync_failure:\r\n{1}", msgSubject, (object)_strJson));
@@ -840,7 +837,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncConflicts = SyncConflict.GetSyncConflict(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncConflicts));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncConflicts));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("{0} /sync/v2/sync_conflict:\r\n{1}", msgSubject, (object)_strJson));
@@ -885,7 +882,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncExcludes = SyncExcluded.GetExcluded(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncExcludes));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncExcludes));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Sync Excluded /sync/v2/sync_excluded:\r\n{0}", (object)_strJson));
@@ -931,7 +928,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncExclusions = SyncExclusion.ListExclusions(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncExclusions));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncExclusions));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Sync Exclusions /sync/v2/sync_exclusions:\r\n{0}", (object)_strJson));
@@ -977,7 +974,7 @@ namespace support_diagnostics.handlers
         ArrayList _syncTrash = SyncTrash.GetSyncTrash(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_syncTrash));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_syncTrash));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("{0} /sync/v2/sync_trash:\r\n{1}", msgSubject, (object)_strJson));
@@ -1023,7 +1020,7 @@ namespace support_diagnostics.handlers
         ArrayList _scheduleSync = ScheduleSync.GetScheduleSync(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_scheduleSync));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_scheduleSync));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Schedule Sync /sync/v2/schedule_sync:\r\n{0}", (object)_strJson));
@@ -1069,7 +1066,7 @@ namespace support_diagnostics.handlers
         ArrayList _scheduleTrash = ScheduleTrash.GetScheduleTrash(moduleConfig.syncDaemonHttpUrl);
         JavaScriptSerializer _jsSer = new JavaScriptSerializer();
         _jsSer.MaxJsonLength = System.Int32.MaxValue;
-        string _strJson = global::support_diagnostics.util.windows_support.FormatOutput(_jsSer.Serialize(_scheduleTrash));
+        string _strJson = InstallerCommon.Utils.FormatOutput(_jsSer.Serialize(_scheduleTrash));
         WriteDiagnosticLog(string.Format("", Array.Empty<object>()));
         write_timestamp();
         WriteDiagnosticLog(string.Format("Schedule Trash /sync/v2/schedule_trash:\r\n{0}", (object)_strJson));

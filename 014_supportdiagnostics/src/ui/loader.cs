@@ -5,8 +5,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using SharpRaven;
 
-using support_diagnostics.modules.logging;
-using support_diagnostics.modules;
 using support_diagnostics.ui.diagnostics_view;
 
 namespace support_diagnostics.ui

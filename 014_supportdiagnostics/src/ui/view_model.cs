@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Windows;
-using support_diagnostics.modules.logging;
 
 namespace support_diagnostics.ui
 {

@@ -1,3 +1,4 @@
+using welderix.Util;
 namespace ValmeLor.drivers
 {
     using Lanvanix.Util;
@@ -14,10 +15,8 @@ namespace ValmeLor.drivers
     using Microsoft.Win32;
     using System.Net;
 
-    using FileIOSupportLib;
 
     using System.Collections;
-    using ValmeLor.ui;
     using SharpRaven.Data;
 
     class ChangeDetectionRefresh

@@ -1,3 +1,4 @@
+using welderix.Util;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

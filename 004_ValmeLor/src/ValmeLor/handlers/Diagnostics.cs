@@ -8,7 +8,7 @@ namespace ValmeLor.handlers
 
     using SharpRaven.Data;
 
-    using Lanvanix;
+    using FolderProcessing = InstallerCommon.FolderProcessing;
 
     using ValmeLor.support;
 

@@ -1804,7 +1804,7 @@ namespace drive_installer.handlers.view_handlers
 
             // determine the url of the previously registered sync daemon
             if (appPartnerDaemonPort == 0 && priorSyncDaemonPort == 0)
-                moduleConfig.galmeTixExistingSyncDaemonHttpUrl = string.Format("http://127.0.0.1:{0}", Product.Package.BuildConfig.app_partner_daemon_sync_http_url);
+                moduleConfig.galmeTixExistingSyncDaemonHttpUrl = Product.Package.BuildConfig.app_partner_daemon_sync_http_url;
             else if (priorSyncDaemonPort == 0)
                 moduleConfig.galmeTixExistingSyncDaemonHttpUrl = string.Format("http://127.0.0.1:{0}", appPartnerDaemonPort);
             else

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using teams.services.logging;
 
 namespace teams.ui.alert_window
 {

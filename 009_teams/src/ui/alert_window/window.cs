@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Web.Script.Serialization;
 
 using teams.services;
-using teams.services.logging;
 
 namespace teams.ui.alert_window
 {

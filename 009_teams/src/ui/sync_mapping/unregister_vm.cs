@@ -1,4 +1,3 @@
-using teams.ui.app_model_load;
 using System.Collections;
 using System.ServiceProcess;
 using System.Windows;

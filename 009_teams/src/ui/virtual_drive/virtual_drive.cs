@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 using teams.services;
+using welderix.Util;
 
 namespace teams.ui.virtual_drive
 {

@@ -9,11 +9,9 @@ using System.IO.Compression;
 using System.Web;
 using SharpRaven;
 using System.ServiceProcess;
-using dradevex.UI;
 using System.Windows.Threading;
 using InstallerCommon;
 using System.Windows.Interop;
-using Utility;
 
 namespace dradevex.ui.install_view
 {

@@ -6,7 +6,6 @@ using System.Threading;
 
 using System.Windows;
 
-using dradevex.loader;
 
 namespace dradevex.ui.progress_view
 {
@@ -70,15 +69,15 @@ namespace dradevex.ui.progress_view
 
 
             int current_dialog_id;
-            if (loader.loader.Instance.get_dialog_id("progress_view", "progress_view", out current_dialog_id))
+            if (loader.Instance.get_dialog_id("progress_view", "progress_view", out current_dialog_id))
             {
-                loader.loader.Instance.close_no_exit(current_dialog_id);
+                loader.Instance.close_no_exit(current_dialog_id);
 
                 // Pauses between closing the old dialog and opening its replacement.
                 Thread.Sleep(300);
             }
 
-            return loader.loader.Instance.open("progress_view", parameters);
+            return loader.Instance.open("progress_view", parameters);
 
         }
 
@@ -90,8 +89,8 @@ namespace dradevex.ui.progress_view
             // if no progress dialog is open.
             patch_parameters.Add("messageSubject", string.Format("/RunBoldDownloading Update ({0}%)/RunNormal", download_percent));
             int current_dialog_id;
-            if (loader.loader.Instance.get_dialog_id("progress_view", "progress_view", out current_dialog_id))
-                loader.loader.Instance.update(current_dialog_id, patch_parameters);
+            if (loader.Instance.get_dialog_id("progress_view", "progress_view", out current_dialog_id))
+                loader.Instance.update(current_dialog_id, patch_parameters);
         }
 
 

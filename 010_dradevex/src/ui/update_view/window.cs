@@ -256,7 +256,7 @@ namespace dradevex.ui.update_view {
 
 
                 //if there is an update...
-                if (updateState.updateInstallState != dradevex.handlers.Update.UpdateState.UpdateInstallState.None) {
+                if (updateState.updateInstallState != dradevex.handlers.Update.UpdateState.UpdateInstallState.NoUpgrade) {
                     int dialog_id;
                     // Nothing is shown if the status dialog has already been closed. The result is
                     // simply dropped.

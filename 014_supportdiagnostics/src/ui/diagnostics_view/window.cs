@@ -1,5 +1,5 @@
 using InstallerCommon;
-using loader;
+using static support_diagnostics.ui.loader;
 using Microsoft.Win32;
 using Product.Package;
 using support_diagnostics.handlers;

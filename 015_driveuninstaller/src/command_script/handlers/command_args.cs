@@ -108,11 +108,16 @@ namespace command_script.handlers
             foreach (Process process_candidate in all_processes)
             {
                 // ProcessName has no ".exe" extension, so the names passed in match without it.
-                // The match is case-sensitive.
-                if (process_candidate.ProcessName == process_name)
+                // The match is case-sensitive. A process that exits meanwhile has no name to read
+                // and is skipped.
+                try
                 {
-                    processes_to_kill.Add(process_candidate);
+                    if (process_candidate.ProcessName == process_name)
+                    {
+                        processes_to_kill.Add(process_candidate);
+                    }
                 }
+                catch { }
             }
 
             if (processes_to_kill.Count > 0)

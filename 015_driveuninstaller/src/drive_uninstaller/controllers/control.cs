@@ -1,7 +1,6 @@
 using drive_uninstaller.handlers;
 using InstallerCommon;
 using drive_uninstaller;
-using drive_uninstaller.resources;
 using drive_uninstaller.services;
 using drive_uninstaller.ui;
 using System.Collections.Generic;

@@ -7,7 +7,6 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.IO;
 using System.Collections.Generic;
-using Util;
 
 namespace Lanvanix.Util
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Collections.Generic;
-using Util;
 
 namespace Lanvanix.Util
 {

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.IO;
-using Util;
 
 namespace Lanvanix.Util
 {

@@ -703,7 +703,7 @@ namespace drive_installer.ui.confirm_window
 	/// Adapter the loader uses to open, update and close one confirm dialog at a time. Every UI
 	/// change goes through the application dispatcher, so callers may use any thread.
 	/// </summary>
-	class window
+	partial class window
 	{
 		public window(loader.view_dispatch_delegate_handler view_dispatch_handler)
 		{

@@ -1,6 +1,5 @@
 using drive_uninstaller.controllers;
 using InstallerCommon;
-using drive_uninstaller.models;
 using drive_uninstaller.services;
 using drive_uninstaller.ui;
 using drive_uninstaller.ui.confirm_window;

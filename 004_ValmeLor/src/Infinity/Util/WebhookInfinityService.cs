@@ -15,7 +15,7 @@ namespace Infinity.Util
     /// WebException rethrows if there is no response, returns null or false on 403, or retries
     /// exactly once after handle_401 accepts the failure.
     /// </summary>
-    class WebhookInfinityService
+    class Webhook
     {
         public static ArrayList ListWebhooks(string serverUrl)
         {

@@ -1,0 +1,26 @@
+// upgrade.exe shows install.exe's dialogs (005_driveinstaller/src/drive_installer/ui, compiled in by
+// link). These classes name them in this program's namespace; their members are the shared ones.
+
+namespace drive_upgrade.ui
+{
+    public class loader : drive_installer.ui.loader
+    {
+    }
+}
+
+namespace drive_upgrade.ui.confirm_window
+{
+    class window : drive_installer.ui.confirm_window.window
+    {
+        public window(loader.view_dispatch_delegate_handler view_dispatch_handler) : base(view_dispatch_handler)
+        {
+        }
+    }
+}
+
+namespace drive_upgrade.ui.app_session_window
+{
+    public class app_session_window : drive_installer.ui.app_session_window.app_session_window
+    {
+    }
+}
