@@ -43,7 +43,12 @@ public class Sentry
         return send(ex, method_name, reason, message_prefix, null, message_postfix);
     }
 
-    public static string SendErrorToSentry(Exception ex, string method_name, ErrorLevel reason, string message_prefix = null, string message_postfix = null, string message = null)
+    public static string SendErrorToSentry(Exception ex, string method_name, ErrorLevel reason)
+    {
+        return send(ex, method_name, reason, null, null, null);
+    }
+
+    public static string SendErrorToSentry(Exception ex, string method_name, ErrorLevel reason, string message_prefix, string message_postfix, string message)
     {
         return send(ex, method_name, reason, message_prefix, message, message_postfix);
     }

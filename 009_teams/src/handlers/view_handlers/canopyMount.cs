@@ -150,7 +150,7 @@ namespace teams.handlers.view_handlers
                         prompt_1.Add("body", body);
 
                         prompt_1.Add("buttonOneText", "Try Again");
-                        prompt_1.Add("buttonOneHandler", "storage_mount");
+                        prompt_1.Add("buttonOneHandler", "");
                         prompt_1.Add("buttonOneEvent", "delete_sync_folder");
                         prompt_1.Add("buttonTwoText", "Skip");
                         prompt_1.Add("buttonTwoHandler", "");
@@ -308,7 +308,7 @@ namespace teams.handlers.view_handlers
                                 prompt_1.Add("body", body_1);
 
                                 prompt_1.Add("buttonOneText", "Try Again");
-                                prompt_1.Add("buttonOneHandler", "storage_mount");
+                                prompt_1.Add("buttonOneHandler", "");
                                 prompt_1.Add("buttonOneEvent", "delete_sync_folder");
                                 prompt_1.Add("buttonTwoText", "Skip");
                                 prompt_1.Add("buttonTwoHandler", "");
@@ -435,7 +435,7 @@ namespace teams.handlers.view_handlers
                                     prompt_1.Add("body", body_1);
 
                                     prompt_1.Add("buttonOneText", "Try Again");
-                                    prompt_1.Add("buttonOneHandler", "storage_mount");
+                                    prompt_1.Add("buttonOneHandler", "");
                                     prompt_1.Add("buttonOneEvent", "delete_sync_folder");
                                     prompt_1.Add("buttonTwoText", "Skip");
                                     prompt_1.Add("buttonTwoHandler", "");
@@ -656,7 +656,7 @@ namespace teams.handlers.view_handlers
                     string error_code = "[sm-auth-x]";
                     string message = $"{moduleConfig.uiProviderProperName} return incorrect authorization {(string)config["gateway.auth.method"]}. Expecting oauth [{error_code}].";
                     Exception exception = new Exception(message);
-                    Sentry.SendErrorToSentry(exception, method_name: "storage_mount", reason: SharpRaven.Data.ErrorLevel.Error, message_prefix: "storage_mount", message_postfix: null);
+                    Sentry.SendErrorToSentry(exception, method_name: "storage_mount", reason: SharpRaven.Data.ErrorLevel.Error, message_prefix: "storage_mount");
 
                     loader.Instance.close_no_exit(dialog_id);
                     confirm_window.window.show_confirm_dialog_with_cancel(moduleConfig.uiTitle, "Sorry. There was an unexpected error. " + error_code, "", false, null, "Close", true, false);
@@ -717,7 +717,7 @@ namespace teams.handlers.view_handlers
             }
             catch (Exception exception)
             {
-                Sentry.SendErrorToSentry(exception, method_name: "storage_mount", reason: SharpRaven.Data.ErrorLevel.Error, message_prefix: "velravio.exe", message_postfix: null);
+                Sentry.SendErrorToSentry(exception, method_name: "storage_mount", reason: SharpRaven.Data.ErrorLevel.Error, message_prefix: "velravio.exe");
 
                 prompt = new Dictionary<string, object>();
                 prompt.Add("view", "authorize");
