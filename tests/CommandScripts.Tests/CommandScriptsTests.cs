@@ -29,7 +29,7 @@ namespace CommandScripts.Tests
             Directory.CreateDirectory(dir);
             folders.Add(dir);
             foreach (string file in files)
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
+                File.Copy(Path.Combine(Path.GetDirectoryName(new Uri(typeof(CommandScriptsTests).Assembly.CodeBase).LocalPath), file), Path.Combine(dir, file));
             return dir;
         }
 

@@ -93,7 +93,7 @@ namespace ValmeLor.Tests
     /// </summary>
     public class Service : IDisposable
     {
-        public static readonly string bin = AppDomain.CurrentDomain.BaseDirectory;
+        public static readonly string bin = Path.GetDirectoryName(new Uri(typeof(Service).Assembly.CodeBase).LocalPath);
         static int next_event_id = 0;
 
         public readonly string dir, url, port_folder, logs, filtering, passthrough;
