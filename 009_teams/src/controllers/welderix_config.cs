@@ -1,13 +1,10 @@
 using System.Collections.Generic;
-using System.IO;
-using System.Web.Script.Serialization;
 
 namespace teams.controllers
 {
     /// <summary>
-    /// Admin settings of the installation: welderix_config.json in the product folder under
-    /// Program Files, written by the installer. A "syncFolder" entry there overrides the default
-    /// sync folder.
+    /// The sync folder and virtual drive settings control.initialize hands in
+    /// (sync.folder.default, virtual.drive.letter.default).
     /// </summary>
     class welderix_config
     {
@@ -23,15 +20,6 @@ namespace teams.controllers
 
         public static string getConfiguredSyncFolder()
         {
-            InstallerCommon.InstallerConfig installer = new InstallerCommon.InstallerConfig(Product.Package.BuildConfig.programfiles_install_folder);
-            string path = Path.Combine(installer.systemPathProgram, installer.productId, "welderix_config.json");
-            if (File.Exists(path))
-            {
-                Dictionary<string, object> adminSettings = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
-                if (adminSettings != null && adminSettings.ContainsKey("syncFolder") && adminSettings["syncFolder"] is string && (string)adminSettings["syncFolder"] != "")
-                    return (string)adminSettings["syncFolder"];
-            }
-
             return (string)_config["sync.folder.default"];
         }
     }
