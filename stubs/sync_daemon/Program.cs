@@ -174,9 +174,10 @@ namespace sync_daemon
         case "DELETE /sync/v2/sync_space/":
           return DeleteSpace(Trim(local), query["mode"]);
         case "PUT /sync/v2/sync_space_folder/":
+          // folder.local.path is the item's path after the move (its only caller sends that)
           string target = Str(data, "folder.local.path");
           FolderOf(target);
-          return Move(Trim(local), Path.Combine(Trim(target), Path.GetFileName(Trim(local))));
+          return Move(Trim(local), Trim(target));
         case "PUT /sync/v2/sync_space_name/":
           if (Str(data, "name") == null) throw new Fail(400, "name is required");
           return Move(Trim(local), Path.Combine(Path.GetDirectoryName(Trim(local)), Str(data, "name")));
@@ -392,6 +393,7 @@ namespace sync_daemon
       FolderOf(to);
       Existing(from);
       if (File.Exists(to) || Directory.Exists(to)) throw new Fail(400, "target exists");
+      if (!Directory.Exists(Path.GetDirectoryName(to)) || Under(to, from)) throw new Fail(400, "no such target folder");
       if (Directory.Exists(from)) Directory.Move(from, to);
       else File.Move(from, to);
       foreach (var map in new[] { synced, discarded, failures })

@@ -115,6 +115,10 @@ namespace ValmeLor.command_buffer
         {
             while (true)
             {
+                // closed by the service itself: the port handle is gone, as the driver's
+                // message call reports it (the dispatcher takes this HRESULT as a normal close)
+                if (!connected)
+                    throw new System.Runtime.InteropServices.COMException("Exception from HRESULT: 0x80070006 (syncmf port closed)", unchecked((int)0x80070006));
                 check_connected();
                 string[] lines = read_lines("events");
                 while (received < lines.Length)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace ValmeLor.Tests
             folder = Path.Combine(daemon.dir, "sync");
             Directory.CreateDirectory(Path.Combine(folder, "deny"));
             Directory.CreateDirectory(Path.Combine(folder, "pt"));
-            foreach (string synced in new[] { "deny/keep.txt", "gone.txt", "hooked.txt" })
+            foreach (string synced in new[] { "deny/keep.txt", "gone.txt", "hooked.txt", "rename_me.txt" })
                 File.WriteAllText(Path.Combine(folder, synced), "x");
             daemon.AddFolder("sync");
             File.WriteAllText(service.filtering, "{\"filter_paths\":[{\"type\":\"sync\",\"description\":\"no deletes\",\"path\":" +
@@ -127,6 +128,45 @@ namespace ValmeLor.Tests
             Assert.Equal("0", f.service.ReplyTo(f.service.FeedCleanup(allowed, deleted)));
             // the daemon stand-in removes the file it was asked to delete
             Assert.False(File.Exists(allowed));
+        }
+
+        [Fact]
+        public void Rename_then_move_inside_the_sync_folder_moves_the_item_at_the_daemon()
+        {
+            string source = Path.Combine(f.folder, "rename_me.txt"), renamed = Path.Combine(f.folder, "renamed.txt");
+            string moved = Path.Combine(f.folder, "into", "renamed.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(moved));
+            foreach (var step in new[] { Tuple.Create(source, renamed), Tuple.Create(renamed, moved) })
+            {
+                int id = f.service.FeedCleanup(step.Item1, "is_delete:false:is_directory:false:sparse:false:dest:" + Service.Device(step.Item2),
+                    callback: "PreSetInformation");
+                Assert.Equal("0", f.service.ReplyTo(id));
+                Assert.True(Wait.Until(() => File.Exists(step.Item2)));
+            }
+            Assert.False(File.Exists(source) || File.Exists(renamed));
+            Assert.Equal(2, f.daemon.proc.lines.Count(l => l.StartsWith("PUT /sync/v2/sync_space_folder/") && l.EndsWith("-> 200")));
+        }
+
+        [Fact]
+        public void Download_exclusions_are_kept_and_pass_sparse_files_of_their_process_through()
+        {
+            const string sparse = "is_delete:false:is_directory:false:sparse:true:dest:";
+            Assert.True(DownloadExclusion.RegisterDownloadExclusion(f.service.url, "tail", "test"));
+            Assert.Contains(DownloadExclusion.ListDownloadExclusions(f.service.url).Cast<Dictionary<string, object>>(), d => (string)d["name"] == "tail");
+
+            string excluded = f.NewFile("excluded_sparse.txt"), other = f.NewFile("other_sparse.txt");
+            using (var tail = Process.Start(new ProcessStartInfo("tail", "-f /dev/null") { UseShellExecute = false }))
+            {
+                Assert.Equal("0", f.service.ReplyTo(f.service.FeedCleanup(excluded, sparse, tail.Id)));
+                tail.Kill();
+            }
+            Assert.Equal("0", f.service.ReplyTo(f.service.FeedCleanup(other, sparse)));
+            Assert.True(Wait.Until(() => f.received.Any(b => b.Contains("\"event\":\"DOWNLOAD\"") && b.Contains("other_sparse.txt"))));
+            Thread.Sleep(500);
+            Assert.DoesNotContain(f.received, b => b.Contains("excluded_sparse.txt") && b.Contains("DOWNLOAD"));
+
+            Assert.True(DownloadExclusion.ForgetDownloadExclusion(f.service.url, "tail"));
+            Assert.Empty(DownloadExclusion.ListDownloadExclusions(f.service.url));
         }
 
         [Fact]

@@ -15,7 +15,7 @@ namespace ValmeLor.Tests
     public class Proc : IDisposable
     {
         public readonly ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
-        readonly Process process;
+        public readonly Process process;
 
         public Proc(string exe, string args, string dir)
         {
@@ -131,9 +131,12 @@ namespace ValmeLor.Tests
                 new Dictionary<string, object> { { "win.galmetix.service", config } }));
         }
 
-        public Service Start()
+        /// <summary>Starts ValmeLor.exe -test, or as a service under mono-service (in the foreground).</summary>
+        public Service Start(bool mono_service = false)
         {
-            proc = new Proc(Path.Combine(dir, "ValmeLor.exe"), "-test", dir);
+            string exe = Path.Combine(dir, "ValmeLor.exe");
+            proc = mono_service ? new Proc("/usr/lib/mono/4.5/mono-service.exe", "-l:\"" + Path.Combine(dir, "lock") + "\" \"" + exe + "\"", dir)
+                : new Proc(exe, "-test", dir);
             if (!Wait.Until(() => Http.Send("GET", url + "/v1/ping", null).Item1 == 200) ||
                 !Wait.Until(() => proc.lines.Any(l => l.Contains("Receiving syncmf filter driver commands"))))
                 throw new Exception("service did not start: " + string.Join("\n", proc.lines));
@@ -156,11 +159,11 @@ namespace ValmeLor.Tests
             }
         }
 
-        /// <summary>A PreCleanup NewEvent for a local path, with the next event id.</summary>
-        public int FeedCleanup(string local_path, string attributes, int pid = 4242)
+        /// <summary>A NewEvent (PreCleanup unless named) for a local path, with the next event id.</summary>
+        public int FeedCleanup(string local_path, string attributes, int pid = 4242, string callback = "PreCleanup")
         {
             int id = Interlocked.Increment(ref next_event_id);
-            return Feed(id + "?NewEvent?PreCleanup?" + pid + "?" + Device(local_path) + "?" + attributes);
+            return Feed(id + "?NewEvent?" + callback + "?" + pid + "?" + Device(local_path) + "?" + attributes);
         }
 
         public static string Device(string local_path)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -27,6 +28,20 @@ namespace ValmeLor.Tests
                 Assert.Empty(Ping.PingServer(service.url));
                 Assert.True(Wait.Until(() => File.ReadAllText(Path.Combine(service.logs, "ops.log")).Contains("/v1/ping 200")));
                 Assert.Contains("Lifecycle startup completed", File.ReadAllText(Path.Combine(service.logs, "startup.log")));
+            }
+        }
+
+        [Fact]
+        public void Service_stopped_by_SIGTERM_after_an_event_ends_without_errors()
+        {
+            using (var service = new Service().Start(mono_service: true))
+            {
+                string outside = Path.Combine(service.dir, "a.txt");
+                Assert.Equal("0", service.ReplyTo(service.FeedCleanup(outside, "is_delete:false:is_directory:false:sparse:false:dest:")));
+                Process.Start("kill", "-TERM " + service.proc.process.Id).WaitForExit();
+                Assert.True(service.proc.process.WaitForExit(15000));
+                Assert.Contains("Lifecycle shutdown", File.ReadAllText(Path.Combine(service.logs, "startup.log")));
+                Assert.DoesNotContain(service.proc.lines.SkipWhile(l => !l.Contains("Lifecycle shutdown")), l => l.Contains("[error]"));
             }
         }
 

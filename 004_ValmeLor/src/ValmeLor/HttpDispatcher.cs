@@ -360,7 +360,7 @@ class HttpDispatcher {
     // 200 OK
     public static void get_v2_process_download_excluded(HttpListenerContext context) {
 
-        ArrayList downloadExcludedList = new();
+        ArrayList downloadExcludedList = PassthroughSparseController.get_excluded_procesess();
         JavaScriptSerializer jss = new JavaScriptSerializer();
         jss.MaxJsonLength = Int32.MaxValue;
 
@@ -381,6 +381,7 @@ class HttpDispatcher {
                 400, null);
             return;
         }
+        PassthroughSparseController.register_excluded_process(postDict["name"].ToString(), postDict["description"].ToString());
         SendHttpResult(context.Response, "{}", 200, "application/json");
         return;
     }
@@ -398,6 +399,7 @@ class HttpDispatcher {
             return;
         }
 
+        PassthroughSparseController.remove_excluded_process(process);
         SendHttpResult(context.Response, "{}", 200, "application/json");
     }
 

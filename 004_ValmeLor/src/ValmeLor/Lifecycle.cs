@@ -24,7 +24,7 @@ namespace ValmeLor
 
         private static readonly object _lock = new object();
         private static bool started = false;
-        private static HttpListener listener = null;
+        private static volatile HttpListener listener = null;
         private static AdapterCommandBuffer adapter = null;
 
         public static void startup()
@@ -128,10 +128,13 @@ namespace ValmeLor
                 Logger.log_startup("Lifecycle shutdown");
                 try
                 {
-                    if (listener != null)
-                        listener.Close();
+                    // the HTTP worker ends once this is no longer its listener
+                    HttpListener closing = listener;
                     listener = null;
+                    if (closing != null)
+                        closing.Close();
                     EventDispatcher.stop();
+                    EventProcessingStats.Stop();
                     MinifilterMonitor.stop();
                     ChangeDetectionRefresh.stop();
                     GarbageCollection.stop();
@@ -149,7 +152,8 @@ namespace ValmeLor
         }
 
         /// <summary>
-        /// Hands each request to HttpDispatcher.Dispatch; ends when the listener is closed.
+        /// Hands each request to HttpDispatcher.Dispatch; ends when shutdown closes the listener
+        /// (under Mono IsListening can stay true after Close, and a pending wait never completes).
         /// </summary>
         private static void _http_worker(object state)
         {
@@ -157,16 +161,16 @@ namespace ValmeLor
             workerThreadsActive++;
             try
             {
-                while (http_listener.IsListening)
+                while (http_listener.IsListening && listener == http_listener)
                 {
                     IAsyncResult result = http_listener.BeginGetContext(HttpDispatcher.Dispatch, http_listener);
-                    result.AsyncWaitHandle.WaitOne();
+                    while (!result.AsyncWaitHandle.WaitOne(500) && listener == http_listener) { }
                 }
             }
             catch (Exception e)
             {
                 // ObjectDisposedException/HttpListenerException once the listener is closed
-                if (http_listener.IsListening)
+                if (listener == http_listener)
                     Logger.log_error("HTTP listener Unexpected Exception : " + e.Message);
             }
             workerThreadsActive--;
