@@ -1,8 +1,10 @@
 // Stand-in for the sync daemon: the separate program the apps start as velravio_daemon /
 // welderix_sync_daemon.exe, whose source is not here. It serves only the /sync/v2/... routes and
-// /v2/gateway_auth_method that the Lanvanix clients (017 and 004's copy) call, over HTTP on
-// 127.0.0.1 at --port N. Every route but ping and gateway_auth_method needs
-// "Authorization: Bearer <token>" with the token read from --token-file F (401 otherwise).
+// /v2/gateway_auth_method that the Lanvanix clients (017 and 004's copy) call, and the older
+// /v1/status and /v1/refresh that the shell extension's Delete calls through Infinity.dll, over
+// HTTP on 127.0.0.1 at --port N. Every route but ping, gateway_auth_method and the two /v1 calls
+// (sent without a token) needs "Authorization: Bearer <token>" with the token read from
+// --token-file F (401 otherwise).
 // State lives in memory; sync folders are real local folders. It talks to no cloud: a "push" of a
 // pending file only records that file as synced. Each request is written to stdout as one line
 // "METHOD url body -> status", so a run or test can read what it received.
@@ -86,7 +88,7 @@ namespace sync_daemon
       object result;
       try
       {
-        if (path != "/sync/v2/ping" && path != "/v2/gateway_auth_method" && !Authorized(req.Headers["Authorization"]))
+        if (path != "/sync/v2/ping" && path != "/v2/gateway_auth_method" && !path.StartsWith("/v1/") && !Authorized(req.Headers["Authorization"]))
           throw new Fail(401, "invalid access token");
         var data = body.Trim().Length > 0 ? json.Deserialize<Dictionary<string, object>>(body) : new Dictionary<string, object>();
         lock (stateLock)
@@ -181,6 +183,17 @@ namespace sync_daemon
         case "PUT /sync/v2/sync_space_name/":
           if (Str(data, "name") == null) throw new Fail(400, "name is required");
           return Move(Trim(local), Path.Combine(Path.GetDirectoryName(Trim(local)), Str(data, "name")));
+        case "GET /v1/status":
+          // "local" is null for a path it does not know; "remotes" holds the remote copy, if any
+          string item_path = query["localPath"] == null ? null : Trim(query["localPath"]);
+          bool known = item_path != null && folders.Any(f => Under(item_path, Local(f))) && (File.Exists(item_path) || Directory.Exists(item_path));
+          var remotes = new ArrayList();
+          if (known && (Directory.Exists(item_path) || synced.ContainsKey(item_path)))
+            remotes.Add(new Dictionary<string, object> { { "path", Remote(item_path) } });
+          return new Dictionary<string, object> { { "local", known ? new Dictionary<string, object> { { "path", item_path } } : null }, { "remotes", remotes } };
+        case "POST /v1/refresh":
+          local = Str(data, "localPath");
+          goto case "POST /sync/v2/sync_space_refresh";
         case "POST /sync/v2/sync_space_refresh":
           var refreshed = FolderOf(Existing(local));
           lastRefresh[Local(refreshed)] = Now();
