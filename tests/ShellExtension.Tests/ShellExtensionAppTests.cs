@@ -17,6 +17,8 @@ namespace ShellExtension.Tests
     public class ShellExtensionAppTests
     {
         static readonly string product_key = @"SOFTWARE\ShellExtension.Tests\" + Guid.NewGuid().ToString("N");
+        static readonly string app_key = product_key + "-app";
+        static string explorer_list_after_start;
 
         /// <summary>
         /// The mounts start from the list the app saved in the registry on its last run.
@@ -30,10 +32,14 @@ namespace ShellExtension.Tests
             config["daemon.drive.url"] = "http://127.0.0.1:1";
             config["windows.registry.key.product"] = product_key;
             config["shellextension.syncfolders.key"] = "SHELLEXTSYNCFOLDERS";
+            config["windows.registry.key.app"] = app_key;
+            config["shellextension.tcp.port"] = 5123;
             config["product.name"] = "Larchfield";
             config["shellextension.context.menu.icon"] = "";
             registerMount.update_config(config);
             ContextMenuGenerate.update_config(config);
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(app_key))
+                explorer_list_after_start = (string)key.GetValue("SHELLEXTSYNCFOLDERS");
         }
 
         [Fact]
@@ -51,6 +57,12 @@ namespace ShellExtension.Tests
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(product_key))
                 Assert.Equal(@"{""syncMountList"":[{""localPath"":""C:\\Sync\\"",""remotePath"":""/""}]}", key.GetValue("SHELLEXTSYNCFOLDERS"));
             Registry.CurrentUser.DeleteSubKeyTree(product_key);
+
+            // the Explorer extension's list names this app's TCP port for each root
+            Assert.Equal(@"{""syncFolderList"":[{""localFolder"":""C:\\Sync\\Team"",""tcpPort"":5123},{""localFolder"":""C:\\Sync"",""tcpPort"":5123}]}", explorer_list_after_start);
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(app_key))
+                Assert.Equal(@"{""syncFolderList"":[{""localFolder"":""C:\\Sync"",""tcpPort"":5123}]}", key.GetValue("SHELLEXTSYNCFOLDERS"));
+            Registry.CurrentUser.DeleteSubKeyTree(app_key);
         }
 
         [Fact]

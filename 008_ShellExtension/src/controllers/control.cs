@@ -92,6 +92,8 @@ namespace ShellExtension.controllers
             config["daemon.drive.url"] = daemon_url;
             config["windows.registry.key.product"] = installer.registryAppGuidKey;
             config["shellextension.syncfolders.key"] = installer.registrySyncFolderKey;
+            config["windows.registry.key.app"] = installer.registryAppKey;
+            config["shellextension.tcp.port"] = tcp_port;
             config["product.name"] = Product.Package.BuildConfig.welderix_dist_build_product_name;
             config["shellextension.context.menu.icon"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "oxygen-context-icon.ico");
 

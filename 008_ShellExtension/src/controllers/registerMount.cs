@@ -21,6 +21,8 @@ namespace ShellExtension.controllers
             public string registryAppGuidKey;
             public string registrySyncFolderKey;
             public string syncDaemonUrl;
+            public string registryAppKey;
+            public int tcpPort;
         };
 
         public class SyncFolderMount
@@ -284,6 +286,7 @@ namespace ShellExtension.controllers
                         moduleConfig.registryAppGuidKey,
                         moduleConfig.registrySyncFolderKey,
                         cfapi_configuration);
+            update_shell_extension_folders();
             return true;
         }
 
@@ -316,10 +319,26 @@ namespace ShellExtension.controllers
                         moduleConfig.registryAppGuidKey,
                         moduleConfig.registrySyncFolderKey,
                         cfapi_configuration);
+                update_shell_extension_folders();
 
                 return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// The list the Explorer extension reads, {"syncFolderList":[{"localFolder":...,
+        /// "tcpPort":...}]} under the application key: each sync root with this app's TCP port
+        /// (DLL.PORT), rewritten whenever the roots change.
+        /// </summary>
+        static void update_shell_extension_folders()
+        {
+            ArrayList folders = new ArrayList();
+            foreach (SyncFolderMount mount in sync_folder_mounts)
+                folders.Add(new Dictionary<string, object> { { "localFolder", mount.local_folder.TrimEnd('\\') }, { "tcpPort", moduleConfig.tcpPort } });
+            services.windows_support.update_registry.windows_registry_update(RegistryHive.CurrentUser, moduleConfig.registryAppKey,
+                moduleConfig.registrySyncFolderKey, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(
+                    new Dictionary<string, object> { { "syncFolderList", folders } }));
         }
 
         /// <summary>
@@ -331,6 +350,8 @@ namespace ShellExtension.controllers
             moduleConfig.registryAppGuidKey = (string)config["windows.registry.key.product"];
             moduleConfig.registrySyncFolderKey = (string)config["shellextension.syncfolders.key"];
             moduleConfig.syncDaemonUrl = (string)config["daemon.drive.url"];
+            moduleConfig.registryAppKey = (string)config["windows.registry.key.app"];
+            moduleConfig.tcpPort = (int)config["shellextension.tcp.port"];
 
             // initialize the DEPRECATED CFAPI path list on start. Should migrate to getting a
             // list of sync folders via daemon.
@@ -357,6 +378,7 @@ namespace ShellExtension.controllers
                     // with a trailing backslash.
                     sync_folder_mounts.set(v.local_folder, v);
                 }
+                update_shell_extension_folders();
             }
         }
     }

@@ -18,7 +18,7 @@ namespace ShellExtension.controllers.service
     static class tcp_client
     {
         /// <summary>
-        /// The installers list each sync folder with the TCP port of the server that serves it, as
+        /// The shell extension app lists each sync folder with the TCP port of its server, as
         /// {"syncFolderList":[{"localFolder":..., "tcpPort":...}]}.
         /// </summary>
         const string registry_key = @"SOFTWARE\ObbeVo\GalmeTix";
