@@ -99,6 +99,15 @@ namespace CommandScripts.Tests
         }
 
         [Fact]
+        public void Coordinator_exits_3_when_the_installed_launch_exe_is_missing()
+        {
+            string dir = Folder(Coordinator), dist = Path.Combine(dir, "dist"), trace = Path.Combine(dir, "trace");
+            Tool(Path.Combine(dist, "setup.exe"), 99, trace);
+
+            Assert.Equal(3, Mono(dir, "install_coordinator.exe", $"setup.exe \"{dist}\"", new Dictionary<string, string> { { "HOME", Path.Combine(dir, "home") } }));
+        }
+
+        [Fact]
         public void Coordinator_exits_4_on_missing_arguments()
         {
             string dir = Folder(Coordinator);
