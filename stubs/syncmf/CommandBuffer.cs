@@ -53,7 +53,6 @@ namespace ValmeLor.command_buffer
     public enum DeferredEventStatus
     {
         DEFERRED_EVENT_SUCCESS = 0,
-        DEFERRED_EVENT_NOT_FOUND = 1,
     }
 
     /// <summary>The port folder and the connect/disconnect both channels share.</summary>
