@@ -138,8 +138,7 @@ namespace ValmeLor.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(moved));
             foreach (var step in new[] { Tuple.Create(source, renamed), Tuple.Create(renamed, moved) })
             {
-                int id = f.service.FeedCleanup(step.Item1, "is_delete:false:is_directory:false:sparse:false:dest:" + Service.Device(step.Item2),
-                    callback: "PreSetInformation");
+                int id = f.service.FeedCleanup(step.Item1, "is_delete:false:is_directory:false:sparse:false:dest:" + Service.Device(step.Item2));
                 Assert.Equal("0", f.service.ReplyTo(id));
                 Assert.True(Wait.Until(() => File.Exists(step.Item2)));
             }

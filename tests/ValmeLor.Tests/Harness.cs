@@ -159,11 +159,11 @@ namespace ValmeLor.Tests
             }
         }
 
-        /// <summary>A NewEvent (PreCleanup unless named) for a local path, with the next event id.</summary>
-        public int FeedCleanup(string local_path, string attributes, int pid = 4242, string callback = "PreCleanup")
+        /// <summary>A PreCleanup NewEvent for a local path, with the next event id.</summary>
+        public int FeedCleanup(string local_path, string attributes, int pid = 4242)
         {
             int id = Interlocked.Increment(ref next_event_id);
-            return Feed(id + "?NewEvent?" + callback + "?" + pid + "?" + Device(local_path) + "?" + attributes);
+            return Feed(id + "?NewEvent?PreCleanup?" + pid + "?" + Device(local_path) + "?" + attributes);
         }
 
         public static string Device(string local_path)

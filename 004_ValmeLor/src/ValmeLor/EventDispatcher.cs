@@ -407,9 +407,8 @@ namespace ValmeLor
                             pdata_to_release = pdata;
                         };
 
-                        // Only PreCleanup and PreSetInformation (deletes, moves, renames) start
-                        // processing. The other callbacks are counted and then released with no
-                        // further action.
+                        // Only PreCleanup starts processing. The other callbacks are counted and
+                        // then released with no further action.
                         if (tokens[2] == "PreCreate")
                         {
                             // It's interesting but not a trusted indicator of user actions. Do not process. 
@@ -417,7 +416,7 @@ namespace ValmeLor
                             // The directory information will be provided via PreDirectoryControl
                             // which will indicate the moment the directory can be accessed.
                         }
-                        else if (tokens[2] == "PreCleanup" || tokens[2] == "PreSetInformation")
+                        else if (tokens[2] == "PreCleanup")
                         {
                             ProcessEventHandler.start(received_id, pdata);
                         }

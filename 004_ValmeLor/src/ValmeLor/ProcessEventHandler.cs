@@ -11,9 +11,9 @@ using welderix.Util;
 namespace ValmeLor
 {
     /// <summary>
-    /// Decides on each PreCleanup and PreSetInformation event the dispatcher hands over, and
-    /// replies to the driver. The event is copied into a "ProcessEvent" pool slot (the dispatcher
-    /// frees its own slot at once) and handled by a worker in arrival order:
+    /// Decides on each PreCleanup event the dispatcher hands over, and replies to the driver. The
+    /// event is copied into a "ProcessEvent" pool slot (the dispatcher frees its own slot at once)
+    /// and handled by a worker in arrival order:
     ///   - outside every sync folder: allowed, nothing else;
     ///   - a process on the change-detection passthrough list: allowed, nothing else;
     ///   - a delete (is_delete) or move/rename (dest): the folder's path rule decides; deny answers
@@ -129,8 +129,7 @@ namespace ValmeLor
         private static EventDispatcher.IocbStatus process(EventProcessingController.EventProcessingData e)
         {
             Stopwatch watch = Stopwatch.StartNew();
-            if (e.Event == "PreCleanup")
-                StatsController.increment_PreCleanup();
+            StatsController.increment_PreCleanup();
             string path = DevicePathMapper.ToDOSPath(e.DevicePath);
             string process_name = e.PidString == "0" ? "syncmf" : PIDController.get_process_name(e.PidString);
             bool unknown_process = process_name == null;
