@@ -19,6 +19,15 @@ namespace InstallerCommon.Tests
                 Assert.Equal(112, reloaded.get_build_nbr());
                 Assert.Equal(113, reloaded.get_pending_install_build_nbr());
 
+                // an empty file, then build numbers above 32767
+                File.WriteAllText(path, "");
+                data = new AutoUpdateData(path);
+                data.set_build_nbr("40000");
+                data.set_pending_install_build_nbr("40001");
+                reloaded = new AutoUpdateData(path);
+                Assert.Equal(40000, reloaded.get_build_nbr());
+                Assert.Equal(40001, reloaded.get_pending_install_build_nbr());
+
                 InstallerConfig config = t.Config();
                 config.installVersion.set_version("57");
                 Assert.Equal(57, config.installVersion.version);

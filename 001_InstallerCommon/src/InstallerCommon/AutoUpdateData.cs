@@ -22,13 +22,14 @@ namespace InstallerCommon
 
         public void set_build_nbr(string version)
         {
+            if (autoUpdateProgramData == null)
+                autoUpdateProgramData = new AutoUpdateProgramData();
             autoUpdateProgramData.buildNbr = version;
             save_autoupdate_data();
         }
 
         /// <summary>
-        /// Convert.ToInt16 limits build numbers to -32768..32767. Larger or non-numeric values
-        /// throw. Unset returns 0.
+        /// Non-numeric values, or values outside the int range, throw. Unset returns 0.
         /// </summary>
         public int get_build_nbr()
         {
@@ -36,7 +37,7 @@ namespace InstallerCommon
             {
                 string version = autoUpdateProgramData.buildNbr;
                 if (version != null)
-                    return Convert.ToInt16(version);
+                    return Convert.ToInt32(version);
             }
             return 0;
         }
@@ -46,6 +47,8 @@ namespace InstallerCommon
         /// </summary>
         public void set_pending_install_build_nbr(string version)
         {
+            if (autoUpdateProgramData == null)
+                autoUpdateProgramData = new AutoUpdateProgramData();
             autoUpdateProgramData.pendingInstallBuildNbr = version;
             save_autoupdate_data();
         }
@@ -56,7 +59,7 @@ namespace InstallerCommon
             {
                 string version = autoUpdateProgramData.pendingInstallBuildNbr;
                 if (version != null)
-                    return Convert.ToInt16(version);
+                    return Convert.ToInt32(version);
             }
             return 0;
         }
