@@ -23,7 +23,7 @@ namespace InstallerCommon
 
         public void set_version(string version)
         {
-            // Throws NullReferenceException if the file held a null root or installInfo.
+            // Throws NullReferenceException if the file held a null installInfo.
             installedProgramData.installInfo.installedVersion = version;
             save_installed_data();
             this.version = get_version();
@@ -83,8 +83,19 @@ namespace InstallerCommon
 
             JavaScriptSerializer ser = new JavaScriptSerializer();
             ser.MaxJsonLength = int.MaxValue;
-            programData = ser.Deserialize<InstalledProgramData>(raw);
-            return programData;
+            try
+            {
+                programData = ser.Deserialize<InstalledProgramData>(raw);
+            }
+            catch (ArgumentException)
+            {
+                return new InstalledProgramData();
+            }
+            catch (InvalidOperationException)
+            {
+                return new InstalledProgramData();
+            }
+            return programData ?? new InstalledProgramData();
         }
     }
 }
