@@ -192,9 +192,9 @@ namespace InstallerCommon
             productGuid = Product.Package.BuildConfig.welderix_dist_build_product_guid;
             productGatewayGuid = Product.Package.BuildConfig.welderix_dist_build_product_gateway_guid;
 
-            // Convert.ToInt16 throws on a port string above 32767 or on text that is not numeric,
-            // and that exception leaves the constructor. The result is widened into the int field.
-            shellExtPort = Convert.ToInt16(Product.Package.BuildConfig.app_partner_shellext_server_tcp_host_port);
+            // Convert.ToInt32 throws on text that is not numeric, and that exception leaves the
+            // constructor. The result is stored in the int field.
+            shellExtPort = Convert.ToInt32(Product.Package.BuildConfig.app_partner_shellext_server_tcp_host_port);
             shellExtServerUrl = Product.Package.BuildConfig.app_partner_shell_extension_server_http_url;
             syncAppUrl = Product.Package.BuildConfig.app_partner_sync_app_http_url;
             syncDaemonUrl = Product.Package.BuildConfig.app_partner_daemon_sync_http_url;
