@@ -56,9 +56,7 @@ namespace InstallerCommon
                 {
                     foreach (var child_folder_path in System.IO.Directory.GetDirectories(folder_path))
                     {
-                        // GetDirectories returns full paths, and Path.Combine returns the second
-                        // argument when it is rooted.
-                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, child_folder_path)));
+                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, Path.GetFileName(child_folder_path))));
                     }
 
                     // When not expanded, subfolders are listed but left unwalked, and

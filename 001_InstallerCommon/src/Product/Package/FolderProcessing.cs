@@ -89,7 +89,7 @@ namespace Product.Package
                {
                     string[] children_folder_paths = Directory.GetDirectories( this.folder_path );
                     foreach( string folder_path in children_folder_paths )
-                        this.children_folders.Add( new FolderProcessing( Path.Combine( this.folder_path, folder_path ) ) );
+                        this.children_folders.Add( new FolderProcessing( Path.Combine( this.folder_path, Path.GetFileName( folder_path ) ) ) );
 
                     if( expand_subfolders )
                     {
