@@ -111,7 +111,7 @@ namespace InstallerCommon
                 {
                     foreach (var child_folder_path in System.IO.Directory.GetDirectories(use_long_path))
                     {
-                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, child_folder_path)));
+                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, Path.GetFileName(child_folder_path))));
                     }
 
                     if( expand_subfolders )
