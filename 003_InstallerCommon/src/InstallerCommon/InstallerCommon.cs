@@ -658,6 +658,8 @@ namespace InstallerCommon
         // autoupdate.json
         public void set_build_nbr(string version)
         {
+            if (this.autoUpdateProgramData == null)
+                this.autoUpdateProgramData = new AutoUpdateProgramData();
             this.autoUpdateProgramData.buildNbr = version;
 
             save_autoupdate_data();
@@ -667,14 +669,16 @@ namespace InstallerCommon
         {
             if (autoUpdateProgramData != null && autoUpdateProgramData.buildNbr != null)
             {
-                // Convert.ToInt16 throws once a build number is above 32767 or not numeric.
-                return Convert.ToInt16(autoUpdateProgramData.buildNbr);
+                // Convert.ToInt32 throws when a build number is out of int range or not numeric.
+                return Convert.ToInt32(autoUpdateProgramData.buildNbr);
             }
             return 0;
         }
 
         public void set_pending_install_build_nbr(string version)
         {
+            if (this.autoUpdateProgramData == null)
+                this.autoUpdateProgramData = new AutoUpdateProgramData();
             this.autoUpdateProgramData.pendingInstallBuildNbr = version;
 
             save_autoupdate_data();
@@ -685,7 +689,7 @@ namespace InstallerCommon
         {
             if (autoUpdateProgramData != null && autoUpdateProgramData.pendingInstallBuildNbr != null)
             {
-                return Convert.ToInt16(autoUpdateProgramData.pendingInstallBuildNbr);
+                return Convert.ToInt32(autoUpdateProgramData.pendingInstallBuildNbr);
             }
             return 0;
         }
