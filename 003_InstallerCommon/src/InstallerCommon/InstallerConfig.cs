@@ -134,9 +134,9 @@ namespace InstallerCommon
             productGuid = Product.Package.BuildConfig.welderix_dist_build_product_guid;
             productGatewayGuid = Product.Package.BuildConfig.welderix_dist_build_product_gateway_guid;
 
-            // Convert.ToInt16 throws when the configured port is above 32767, even though TCP
-            // ports go up to 65535, so a port such as 50000 fails construction here.
-            shellExtPort = System.Convert.ToInt16(Product.Package.BuildConfig.app_partner_shellext_server_tcp_host_port);
+            // The configured port is read as a 32-bit integer, so the full TCP port range up to
+            // 65535 is accepted here.
+            shellExtPort = System.Convert.ToInt32(Product.Package.BuildConfig.app_partner_shellext_server_tcp_host_port);
             shellExtServerUrl = Product.Package.BuildConfig.app_partner_shell_extension_server_http_url;
             syncAppUrl = Product.Package.BuildConfig.app_partner_sync_app_http_url;
             syncDaemonUrl = Product.Package.BuildConfig.app_partner_daemon_sync_http_url;
