@@ -69,7 +69,7 @@ namespace Product.Package
                     string[] directory_entries = Directory.GetDirectories(this.folder_path);
                     foreach (string subfolder_entry in directory_entries)
                     {
-                        this.children_folders.Add(new FolderProcessing(Path.Combine(this.folder_path, subfolder_entry)));
+                        this.children_folders.Add(new FolderProcessing(subfolder_entry));
                     }
                     // Without expansion, subfolders are only recorded and not scanned.
                     // get_subfolders can scan them later.
