@@ -128,7 +128,7 @@ namespace Infinity.Util {
 				webClient.Headers.Add(HttpRequestHeader.ContentType, "application/json");
 
 				// DELETE carries the path in the query string and an empty JSON object {} as body.
-				webClient.UploadString(new Uri(serverUrl + "/v1/exclusion?path=" + path), "DELETE", json);
+				webClient.UploadString(new Uri(serverUrl + "/v1/exclusion?path=" + Uri.EscapeDataString(path)), "DELETE", json);
 			}
 		}
 	}
