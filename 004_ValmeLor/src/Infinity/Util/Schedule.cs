@@ -192,7 +192,7 @@ namespace Infinity.Util
 
                 // Passing the method string makes UploadString issue a DELETE rather than its
                 // default POST.
-                wc.UploadString(new Uri(serverUrl + "/v1/schedule?path=" + Uri.EscapeUriString(localPath)), "DELETE", content);
+                wc.UploadString(new Uri(serverUrl + "/v1/schedule?path=" + Uri.EscapeDataString(localPath)), "DELETE", content);
             }
         }
 
