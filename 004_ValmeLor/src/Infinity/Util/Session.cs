@@ -309,8 +309,10 @@ namespace Infinity.Util
 
         public static void update_config(Dictionary<string, object> appconfig)
         {
-            Debug.Assert(Utility.GetStringValue(appconfig, "oxygen.auth.serverUrl", out authUrl), "auth server url not configured");
-            Debug.Assert(Utility.GetStringValue(appconfig, "session.json.path", out sessionJsonPath), "session path not configured");
+            bool hasAuthUrl = Utility.GetStringValue(appconfig, "oxygen.auth.serverUrl", out authUrl);
+            Debug.Assert(hasAuthUrl, "auth server url not configured");
+            bool hasSessionPath = Utility.GetStringValue(appconfig, "session.json.path", out sessionJsonPath);
+            Debug.Assert(hasSessionPath, "session path not configured");
             // Runs after both settings are read, so the session loads from the configured path.
             Instance.reload();
         }
