@@ -173,7 +173,7 @@ namespace Infinity.Util
                 // chosen only by the query.
                 string json = js.Serialize(new Dictionary<string, object> {});
                 wc.Headers.Add(HttpRequestHeader.ContentType, "application/json");
-                wc.UploadString(new Uri(serverUrl + "/v1/storage?path=" + remotePath), "DELETE", json);
+                wc.UploadString(new Uri(serverUrl + "/v1/storage?path=" + Uri.EscapeDataString(remotePath)), "DELETE", json);
             }
         }
     }
