@@ -125,12 +125,13 @@ namespace Lanvanix.Util
         public static void update_config(Dictionary<string, object> appconfig)
         {
             string syncurl;
-            // GetStringValue is called inside Debug.Assert, and Debug.Assert calls are compiled
-            // out of release builds. In a release build syncurl would never be assigned, so the
-            // lookup must stay in debug builds.
-            Debug.Assert(Utility.GetStringValue(appconfig, "daemon.sync.url", out syncurl), "sync daemon not configured");
+            // GetStringValue is called outside Debug.Assert, because Debug.Assert calls are
+            // compiled out of release builds and the lookup must run in every build.
+            bool foundUrl = Utility.GetStringValue(appconfig, "daemon.sync.url", out syncurl);
+            Debug.Assert(foundUrl, "sync daemon not configured");
             string syncpath;
-            Debug.Assert(Utility.GetStringValue(appconfig, "daemon.sync.access.token.path", out syncpath), "sync daemon not configured");
+            bool foundPath = Utility.GetStringValue(appconfig, "daemon.sync.access.token.path", out syncpath);
+            Debug.Assert(foundPath, "sync daemon not configured");
             loadToken(syncurl, syncpath);
         }
     }
