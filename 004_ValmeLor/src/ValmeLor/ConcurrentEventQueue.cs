@@ -45,7 +45,7 @@ public class ConcurrentEventQueue {
             }
 
             // For new entries, check if total enqueued is still at capacity
-            if (_queue.Count - _dequeuedCount >= _capacity && !_lookupDict.ContainsKey(key)) {
+            if (_queue.Count >= _capacity && !_lookupDict.ContainsKey(key)) {
                 return; // Queue at capacity
             }
 
