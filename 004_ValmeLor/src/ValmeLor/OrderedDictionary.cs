@@ -128,6 +128,7 @@ namespace ValmeLor
                         n = values[key];
                         detachFromNodeList(n);
                         n.value = value;
+                        n.key = key;
                     }
                     else
                     {
