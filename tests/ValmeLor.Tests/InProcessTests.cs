@@ -39,6 +39,11 @@ namespace ValmeLor.Tests
             var rule = PathRuleController.get_path_rule(Path.Combine(folder, "a.txt"));
             Assert.False(rule.denyDelete);
             Assert.True(rule.allowDelete);
+
+            // a rule for a network share (leading double backslash)
+            File.WriteAllText(filtering, Rules(@"\\server\share", "deny"));
+            PathRuleController.update_config(new Dictionary<string, object> { { "filtering.json.path", filtering } });
+            Assert.True(PathRuleController.get_path_rule(@"\\server\share\a.txt").denyDelete);
         }
 
         [Fact]

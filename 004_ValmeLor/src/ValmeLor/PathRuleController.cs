@@ -259,9 +259,9 @@ namespace ValmeLor
                 Boolean parts_match = true;
                 for (int idx = 0; parts_match && idx < rule.local_folder_parts.Length; idx++)
                 {
-                    // A null slot left by an empty part never equals a split string, so a rule
-                    // whose path has a doubled or leading backslash never matches.
-                    if (rule.local_folder_parts[idx] != path_parts[idx])
+                    // A null slot left by an empty part is compared as an empty string, so a rule
+                    // whose path has a doubled or leading backslash lines up with the split path.
+                    if ((rule.local_folder_parts[idx] ?? "") != path_parts[idx])
                         parts_match = false;
                 }
 
