@@ -214,7 +214,6 @@ namespace ValmeLor
                 {
                     this.currentChangeDetect = 0;
                     this.currentChangeDetectDedupped = 0;
-                    this.totalChangeDetectExcluded += this.currentChangeDetectExcluded;
                     this.currentChangeDetectExcluded = 0;
                     // Adds this interval's pending peak to the total. With peaks of 10, 0 and 7
                     // over three intervals, the total reads 17.
