@@ -60,7 +60,7 @@ namespace ValmeLor
                                     out bool skipped_refresh, out bool expired_refresh, out bool stale_refresh, out bool refresh_error, out int http_status)
         {
             // init the return values
-            skipped_refresh = true;
+            skipped_refresh = false;
             expired_refresh = false;
             stale_refresh = false;
             refresh_error = false;
