@@ -632,14 +632,14 @@ namespace ValmeLor
         }
 
         /// <summary>
-        /// Dictionary.Add throws on a key that is already present, so calling this twice with the
-        /// same key fails partway through the loop.
+        /// A key that is already present has its value replaced, so calling this twice with the
+        /// same key applies every entry.
         /// </summary>
         public static void update_config(Dictionary<string, object> config)
         {
             foreach (string key in config.Keys)
             {
-                _config.Add(key, config[key]);
+                _config[key] = config[key];
             }
         }
 
