@@ -23,6 +23,7 @@ namespace ValmeLor.drivers
     {
         private static volatile bool stop_request = false;
         private static volatile bool processing_thread_required = true;
+        private static volatile int worker_generation = 0;
         public static object _processing_events_lock = new object();
 
         /// <summary>
@@ -143,6 +144,7 @@ namespace ValmeLor.drivers
                 // This only raises the stop flag; the worker leaves at its next check. Setting
                 // processing_thread_required lets the next add() start a new worker.
                 stop();
+                worker_generation++;
                 processing_thread_required = true;
                 last_syncmf_event_id_pending = 0;
                 current_syncmf_event_id_processing = 0;
@@ -162,6 +164,7 @@ namespace ValmeLor.drivers
         public static void _worker()
         {
             Lifecycle.workerThreadsActive++;
+            int my_generation = worker_generation;
             Logger.log_ops(string.Format("driver.ChangeDetectionRefresh._worker Thread start [threads:{0}]", Lifecycle.workerThreadsActive));
 
             try
@@ -171,7 +174,7 @@ namespace ValmeLor.drivers
                 refreshThrottle.start();
                 stop_request = false;
                 bool refreshSent = false;
-                while (!stop_request)
+                while (!stop_request && my_generation == worker_generation)
                 {
                     try
                     {
@@ -185,7 +188,7 @@ namespace ValmeLor.drivers
 
                         bool dequeSuccess = false;
                         // wait for next item in the queue
-                        while (dequeSuccess == false && !stop_request)
+                        while (dequeSuccess == false && !stop_request && my_generation == worker_generation)
                         {
                             long last_syncmf_event_id = 0;
                             lock (_processing_events_lock)
@@ -218,7 +221,7 @@ namespace ValmeLor.drivers
                                 refreshThrottle.reset(); // no traffic, reset threshold
                             }
                         }
-                        if (stop_request == true)
+                        if (stop_request == true || my_generation != worker_generation)
                         {
                             break;
                         }
@@ -307,7 +310,7 @@ namespace ValmeLor.drivers
                         {
                             var request_dedup_key = EventPathRequestDedup.GetRequestKey(folder_track_event);
                             var dedupped = (EventPathRequestDedup)refresh_path_request_dedup.get(request_dedup_key);
-                            if (dedupped != null)
+                            if (dedupped != null && dedupped.request_events.get(folder_track_event.event_id) != null)
                             {
                                 foreach (FSChange.FSFolderRefreshTrack request_event in dedupped.request_events)
                                 {
@@ -360,9 +363,9 @@ namespace ValmeLor.drivers
         {
             foreach (string _key in config.Keys)
             {
-                // Dictionary.Add throws on a duplicate key, so calling this twice with the same
-                // keys fails on the second call.
-                _config.Add(_key, config[_key]);
+                // An existing key is overwritten, so calling this twice with the same
+                // keys updates the values.
+                _config[_key] = config[_key];
             }
         }   // update_config()
 
