@@ -98,6 +98,11 @@ namespace ValmeLor.Tests
                 Assert.True(DiagnosticInfinityService.Diagnostic(service.url, result, "logs"));
                 using (var zip = ZipFile.OpenRead(Path.Combine(result, "admin_logs.zip")))
                     Assert.Contains(zip.Entries, e => e.FullName.Replace('\\', '/') == "GalmeTix/startup.log");
+                // a second request replaces the archive of the first
+                File.WriteAllText(Path.Combine(result, "admin_logs.zip"), "old");
+                Assert.True(DiagnosticInfinityService.Diagnostic(service.url, result, "logs"));
+                using (var zip = ZipFile.OpenRead(Path.Combine(result, "admin_logs.zip")))
+                    Assert.Contains(zip.Entries, e => e.FullName.Replace('\\', '/') == "GalmeTix/startup.log");
                 // only "logs" is a known request
                 Assert.False(DiagnosticInfinityService.Diagnostic(service.url, result, "dumps"));
             }

@@ -161,9 +161,9 @@ namespace ValmeLor.handlers
                 try
                 {
                     if (!Directory.Exists(resultPath)) Directory.CreateDirectory(resultPath);
-                    // Copy does not overwrite, so an existing admin_logs.zip in resultPath makes
-                    // this fail. That failure is only logged, and the method still returns true.
-                    File.Copy(log_file_path, Path.Combine(resultPath, "admin_logs.zip"));
+                    // Copy overwrites an existing admin_logs.zip in resultPath. A failure here is
+                    // only logged, and the method still returns true.
+                    File.Copy(log_file_path, Path.Combine(resultPath, "admin_logs.zip"), true);
                     Logger.log_ops(string.Format("\t Diagnostics Logs: copied zip file to result path: {0}", resultPath));
                 }
                 catch (Exception ex)
