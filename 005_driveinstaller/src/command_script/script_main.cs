@@ -35,7 +35,8 @@ namespace command_script
 
 
             Dictionary<string, object> overwrite_plan = null;
-            Debug.Assert(decrypt_dist_dat("win.drive.install.script", ddk, base_path, "dist.dat", "dist.dat.json", out overwrite_plan), "cannot open dist.dat");
+            bool dist_dat_opened = decrypt_dist_dat("win.drive.install.script", ddk, base_path, "dist.dat", "dist.dat.json", out overwrite_plan);
+            Debug.Assert(dist_dat_opened, "cannot open dist.dat");
             var config_results = new Dictionary<string, object>();
             load_config("win.drive.install.script", config_path, out config_results);
 
