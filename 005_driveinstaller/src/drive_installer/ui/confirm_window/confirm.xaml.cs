@@ -37,8 +37,6 @@ namespace drive_installer.ui.confirm_window
 
 			this.DataContext = confirm_viewmodel;
 
-			this.Closing += OnWindowClosing;
-
 			// Keeps the dialog above the installer's other windows.
 			this.Topmost = true;
 
@@ -327,9 +325,9 @@ namespace drive_installer.ui.confirm_window
 			var window_name = (string)confirm_viewmodel.continue_process_context["continueWindow"];
 			var view_name = (string)confirm_viewmodel.continue_process_context["continueView"];
 
-			confirm_viewmodel.continue_process_context.Add("checkboxOneChecked", confirm_viewmodel._checkbox_one_checked);
-			confirm_viewmodel.continue_process_context.Add("checkboxTwoChecked", confirm_viewmodel._checkbox_two_checked);
-			confirm_viewmodel.continue_process_context.Add("dialogInstance", dialog_instance);
+			confirm_viewmodel.continue_process_context["checkboxOneChecked"] = confirm_viewmodel._checkbox_one_checked;
+			confirm_viewmodel.continue_process_context["checkboxTwoChecked"] = confirm_viewmodel._checkbox_two_checked;
+			confirm_viewmodel.continue_process_context["dialogInstance"] = dialog_instance;
 
 			view_dispatch_event(window_name, view_name, confirm_viewmodel.continue_process_context);
 		}
@@ -362,7 +360,7 @@ namespace drive_installer.ui.confirm_window
 			var window_name = (string)confirm_viewmodel.third_action_process_context["thirdActionWindow"];
 			var view_name = (string)confirm_viewmodel.third_action_process_context["thirdActionView"];
 			var parameters = (Dictionary<string, object>)confirm_viewmodel.third_action_process_context["thirdActionParameters"];
-			parameters.Add("dialogInstance", dialog_instance);
+			parameters["dialogInstance"] = dialog_instance;
 
 			view_dispatch_event(window_name, view_name, parameters);
 			
