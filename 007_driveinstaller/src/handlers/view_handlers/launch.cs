@@ -564,11 +564,10 @@ namespace drive_installer.handlers.view_handlers
                                 }
                             }
                         }
-                        else
+
                         {
-                            // versionExistingUser is always false here, so this only marks the
-                            // reinstall case when the prior install.token file is absent. If the
-                            // file exists but the ids differ, the user ends up with no flag set.
+                            // Marks the reinstall case when the prior install.token file is absent
+                            // or its id does not match the sync daemon access token.
                             if (!versionExistingUser)
                             {
                                 priorUserReinstall = true;
@@ -2276,11 +2275,13 @@ namespace drive_installer.handlers.view_handlers
                 {
                     _logger.log(string.Format("Sentinel File Versioning: GetSyncFolders not allowed."));
                 }
-
-                syncMountList = new InstallerCommon.WindowsRegistry.MountsList();
-                foreach (Dictionary<string, object> item in active_syncFolders)
+                else
                 {
-                    syncMountList.syncMountList.Add(new InstallerCommon.WindowsRegistry.MountItem(item["sync.folder.local.path"].ToString(), item["sync.folder.remote.path"].ToString()));
+                    syncMountList = new InstallerCommon.WindowsRegistry.MountsList();
+                    foreach (Dictionary<string, object> item in active_syncFolders)
+                    {
+                        syncMountList.syncMountList.Add(new InstallerCommon.WindowsRegistry.MountItem(item["sync.folder.local.path"].ToString(), item["sync.folder.remote.path"].ToString()));
+                    }
                 }
             }
             catch (System.Net.WebException ex)
