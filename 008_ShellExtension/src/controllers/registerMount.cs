@@ -101,7 +101,7 @@ namespace ShellExtension.controllers
                     // stored by add_sync_mounts end in "\", so what remains does not start with
                     // "\".
                     string _local_path = local_path.Replace(m.local_folder, "");
-                    if (_local_path == "" || _local_path.StartsWith(@"\"))
+                    if (_local_path == "" || _local_path.StartsWith(@"\") || m.local_folder.EndsWith(@"\"))
                     {
                         return true;
                     }
@@ -197,7 +197,7 @@ namespace ShellExtension.controllers
                 // after a complex suspended or offline state.
                 int tries = 50;
                 // Up to 50 tries one second apart, so about 50 s at most. If all fail with no
-                // response, sync_folders stays null and the foreach below throws.
+                // response, sync_folders stays null and false is returned below.
                 while (sync_folders == null && tries > 0)
                 {
                     tries--;
@@ -237,6 +237,11 @@ namespace ShellExtension.controllers
                 ((services.logger)App.runtime.services["logger"]).log(
                     "add_sync_mounts cannot get sync folders. GetSyncFolders [" + moduleConfig.syncDaemonUrl + "] [" +
                     e.Message + "] [" + sentry_event_id + "]");
+                return false;
+            }
+
+            if (sync_folders == null)
+            {
                 return false;
             }
 
