@@ -48,12 +48,18 @@ namespace ShellExtension.driver
 
         private static volatile bool processing_thread_required = true;
         /// <summary>
-        /// The check and the reset of processing_thread_required are not one atomic step, so two
-        /// callers at the same moment can each start a worker.
+        /// The check and the reset of processing_thread_required are done together under the
+        /// lock, so only one caller starts a worker.
         /// </summary>
         private static void start_thread()
         {
-            if (processing_thread_required)
+            bool start_required;
+            lock (_request_queue_lock)
+            {
+                start_required = processing_thread_required;
+                processing_thread_required = false;
+            }
+            if (start_required)
             {
                 try
                 {
@@ -165,12 +171,15 @@ namespace ShellExtension.driver
                         }
                     }
 
-                    // Reads count() without the lock; a request added just after this check is
-                    // still picked up, because its queue_download call starts a new thread once
-                    // this finally has run.
-                    if (request_queue.count() == 0)
+                    // Checked under the lock, and the flag reset with it, so a request added just
+                    // after this check is picked up by the new thread its queue_download call starts.
+                    lock (_request_queue_lock)
                     {
-                        bProcessingRequests = false;
+                        if (request_queue.count() == 0)
+                        {
+                            processing_thread_required = true;
+                            bProcessingRequests = false;
+                        }
                     }
                 }
             }
