@@ -61,7 +61,13 @@ namespace ShellExtension.driver
 
         private static void start_thread()
         {
-            if (processing_thread_required)
+            bool start_required;
+            lock (_request_queue_lock)
+            {
+                start_required = processing_thread_required;
+                processing_thread_required = false;
+            }
+            if (start_required)
             {
                 try
                 {
@@ -147,16 +153,26 @@ namespace ShellExtension.driver
                                 ((logger)App.runtime.services["logger"]).log($"{timestampString} WebException [{webexStatus}] [{webex.Message}] [{path}]");
                             }
 
-                            // A web failure affects only this path; the batch goes on, and other
-                            // exception types end the worker through the outer handler.
+                            // A web failure affects only this path; the batch goes on, as it does for
+                            // other per-path exceptions below.
+                            continue;
+                        }
+                        catch (Exception ex) when (!(ex is TaskCanceledException))
+                        {
+                            ((logger)App.runtime.services["logger"]).log($"{timestampString} _process_offload [{path}] : " + ex.Message);
+                            ((logger)App.runtime.services["logger"]).log("Stack Trace : " + ex.StackTrace);
                             continue;
                         }
                     }
-                    // Read without the lock; a path added just after this still starts a new
-                    // worker once the finally block resets the flag.
-                    if (request_queue.count() == 0)
+                    // Checked under the lock and re-armed with it, so a path added just after this
+                    // starts a new worker.
+                    lock (_request_queue_lock)
                     {
-                        more_remains = false;
+                        if (request_queue.count() == 0)
+                        {
+                            more_remains = false;
+                            processing_thread_required = true;
+                        }
                     }
                 }
             }
