@@ -79,9 +79,15 @@ namespace ShellExtension.driver
 
         private static void start_thread()
         {
-            // The check and the clear are two separate steps, so two callers racing here can each
-            // start a worker.
-            if (processing_thread_required)
+            // The check and the clear are done together under the lock, so only one caller
+            // starts a worker.
+            bool start_required;
+            lock (_request_queue_lock)
+            {
+                start_required = processing_thread_required;
+                processing_thread_required = false;
+            }
+            if (start_required)
             {
                 try
                 {
@@ -146,11 +152,15 @@ namespace ShellExtension.driver
                         System.Threading.Thread.Sleep(50);
                     }
 
-                    // Read without the lock; a request added just after this check still starts a
-                    // new worker once the finally block resets the flag.
-                    if (request_queue.count() == 0)
+                    // Checked under the lock and re-armed with it, so a request added just after
+                    // this check starts a new worker.
+                    lock (_request_queue_lock)
                     {
-                        done_processing = false;
+                        if (request_queue.count() == 0)
+                        {
+                            done_processing = false;
+                            processing_thread_required = true;
+                        }
                     }
                 }
 
