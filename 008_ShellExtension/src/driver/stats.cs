@@ -369,7 +369,7 @@ namespace ShellExtension.driver
         {
             foreach (string name in config.Keys)
             {
-                _config.Add(name, config[name]);
+                _config[name] = config[name];
             }
         }
     }
