@@ -524,9 +524,14 @@ namespace ShellExtension.handlers
                     {
                         ((logger)App.runtime.services["logger"]).log("FileDelete deleting local System.IO.IOException : " + err.Message);
                     }
+                    catch (UnauthorizedAccessException err)
+                    {
+                        no_permission = true;
+                        ((logger)App.runtime.services["logger"]).log("FileDelete deleting local System.UnauthorizedAccessException : " + err.Message);
+                    }
                 }
-                // Reached only when the local delete throws an IOException, since the true branch
-                // above always runs.
+                // Reached only when the local delete throws an IOException or
+                // UnauthorizedAccessException, since the true branch above always runs.
                 return false;   // error. drive did not delete both local and remote
             }
         }
