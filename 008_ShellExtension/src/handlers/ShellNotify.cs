@@ -39,11 +39,12 @@ namespace ShellExtension.handlers
             { 
                 string local_full_path = (string)paths[i];
 
-                // This native UTF-16 buffer is handed to SHChangeNotify and is not freed with
+                // This native UTF-16 buffer is handed to SHChangeNotify and is freed with
                 // Marshal.FreeHGlobal afterwards.
                 IntPtr ipLocalFullPath = Marshal.StringToHGlobalUni(local_full_path);
 
                 windows_structures.SHChangeNotify(shell_notify_event, shell_notify_flag, ipLocalFullPath, IntPtr.Zero);
+                Marshal.FreeHGlobal(ipLocalFullPath);
                 string info = string.Format("SHChangeNotify(0x{0:X}, 0x{1:X}, {2}", shell_notify_event, shell_notify_flag, local_full_path);
                 ((logger)App.runtime.services["logger"]).log("[" + current_request.ToString() + "] [" + info + "]");
             }
@@ -69,6 +70,7 @@ namespace ShellExtension.handlers
                 {
                     IntPtr ipLocalFullPath = Marshal.StringToHGlobalUni(path);
                     windows_structures.SHChangeNotify(shell_notify_event, shell_notify_flag, ipLocalFullPath, IntPtr.Zero);
+                    Marshal.FreeHGlobal(ipLocalFullPath);
                     string info = string.Format("SHChangeNotify(0x{0:X}, 0x{1:X}, {2}", shell_notify_event, shell_notify_flag, path);
                     ((logger)App.runtime.services["logger"]).log("webhook shell notify [" + info + "]");
 
