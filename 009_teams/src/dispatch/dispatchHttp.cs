@@ -66,7 +66,14 @@ namespace teams.dispatch
             { 
                 if (context != null)
                 {
-                    SendHttpResult(context.Response, "<HTML><BODY>500 Unexpected Exception</BODY></HTML>", 500, null);
+                    try
+                    {
+                        SendHttpResult(context.Response, "<HTML><BODY>500 Unexpected Exception</BODY></HTML>", 500, null);
+                    }
+                    catch (Exception)
+                    {
+                        // the connection is already gone; nothing more can be sent
+                    }
                 }
             }
             catch (Exception e)
