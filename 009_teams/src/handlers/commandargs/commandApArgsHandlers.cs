@@ -114,6 +114,8 @@ namespace teams.handlers.commandargs
             }
             catch (teams.handlers.commandargs.odriveteamsInitilizeException e)
             {
+                ((logger)App.runtime.services["logger"]).log("InitilizeException error during configuration [" + e.status + "] " + e.Message);
+
                 if ((String)App.runtime.global_properties["operations.show.splash"] == "True")
                 {
                     Boolean post_sentry = true;
