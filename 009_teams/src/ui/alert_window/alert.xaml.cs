@@ -37,7 +37,6 @@ namespace teams.ui.alert_window
 			dialog_instance = instance;
 
 			InitializeComponent();
-			this.Closing += OnWindowClosing;
 
 			// create the view model
 			confirm_viewmodel = new alert_vm();
@@ -433,11 +432,11 @@ namespace teams.ui.alert_window
 
 			string window_name =(string) confirm_viewmodel.continue_process_context["continueWindow"];
 			string view_name = (string) confirm_viewmodel.continue_process_context["continueView"];
-			// These keys are added to the shared continue context, so they must not already be
-			// present when continue is clicked.
-			confirm_viewmodel.continue_process_context.Add("checkboxOneChecked", confirm_viewmodel._checkbox_one_checked);
-			confirm_viewmodel.continue_process_context.Add("checkboxTwoChecked", confirm_viewmodel._checkbox_two_checked);
-			confirm_viewmodel.continue_process_context.Add("dialogInstance", dialog_instance);
+			// These keys are set on the shared continue context, replacing any values from an
+			// earlier click.
+			confirm_viewmodel.continue_process_context["checkboxOneChecked"] = confirm_viewmodel._checkbox_one_checked;
+			confirm_viewmodel.continue_process_context["checkboxTwoChecked"] = confirm_viewmodel._checkbox_two_checked;
+			confirm_viewmodel.continue_process_context["dialogInstance"] = dialog_instance;
 
 			// dispatch the process succeeded event
 			view_dispatch_event(window_name, view_name, confirm_viewmodel.continue_process_context);
@@ -485,12 +484,12 @@ namespace teams.ui.alert_window
 
 			string window_name = (string)confirm_viewmodel.third_action_process_context["thirdActionWindow"];
 			string view_name = (string)confirm_viewmodel.third_action_process_context["thirdActionView"];
-			// The caller's parameters dictionary is changed in place. It must not already contain
-			// dialogInstance.
+			// The caller's parameters dictionary is changed in place. Any existing dialogInstance
+			// entry is replaced.
 			Dictionary<string, object> parameters = (Dictionary<string, object>)confirm_viewmodel.third_action_process_context["thirdActionParameters"];
 			// The handler gets the dialog instance so it can close or update the still-open window
 			// itself.
-			parameters.Add("dialogInstance", dialog_instance);
+			parameters["dialogInstance"] = dialog_instance;
 
 			// dispatch the third action event
 			view_dispatch_event(window_name, view_name, parameters);
