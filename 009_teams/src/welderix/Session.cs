@@ -222,9 +222,17 @@ namespace welderix
                         string userAgent;
                         Utility.GetStringValue(welderixSession, "userAgent", out userAgent);
 
+                        string oauthAccessToken;
+                        Utility.GetStringValue(welderixSession, "oauthAccessToken", out oauthAccessToken);
+
+                        string oauthRefreshToken;
+                        Utility.GetStringValue(welderixSession, "oauthRefreshToken", out oauthRefreshToken);
+
                         this.welderix_session = new Controller.Session.welderixSession();
                         this.welderix_session.id = id;
                         this.welderix_session.userAgent = userAgent;
+                        this.welderix_session.oauthAccessToken = oauthAccessToken;
+                        this.welderix_session.oauthRefreshToken = oauthRefreshToken;
                     }
                 }
             }
