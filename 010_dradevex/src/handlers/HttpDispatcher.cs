@@ -92,7 +92,14 @@ namespace dradevex.handlers
                 // response to write to.
                 if (context != null)
                 {
-                    SendHttpResult(context.Response, "<HTML><BODY>500 Unexpected Exception</BODY></HTML>", 500, null);
+                    try
+                    {
+                        SendHttpResult(context.Response, "<HTML><BODY>500 Unexpected Exception</BODY></HTML>", 500, null);
+                    }
+                    catch (Exception)
+                    {
+                        // The response may already be started or closed; nothing more can be sent.
+                    }
                 }
             }
             catch (Exception ex)
