@@ -9,7 +9,7 @@ namespace drive_repair.services
     internal static class windows_structures
     {
         /// <summary>
-        /// Some members share values (CONTENTSMASK with HASSUBFOLDER, REMOVABLE with COMPRESSED),
+        /// Some members share values (CONTENTSMASK with HASSUBFOLDER),
         /// so converting a value to a name may give either name.
         /// </summary>
         [Flags]
@@ -35,7 +35,7 @@ namespace drive_repair.services
             SFGAO_CONTENTSMASK = 0x80000000,
             SFGAO_VALIDATE = 0x1000000,
             SFGAO_REMOVABLE = 0x2000000,
-            SFGAO_COMPRESSED = 0x2000000,
+            SFGAO_COMPRESSED = 0x4000000,
             SFGAO_STORAGE = 0x00000008,
             SFGAO_STORAGEANCESTOR = 0x00800000
         }
