@@ -55,8 +55,6 @@ namespace drive_repair.ui.confirm_window
 
             // All bindings in the XAML resolve against confirm_viewmodel.
             this.DataContext = confirm_viewmodel;
-            // if application closes, attempt to close all dialogs
-            Closing += OnWindowClosing;
 
             // this keeps it at the top. needed to debug items that block one their invocation. a dialog dispatching another window for example
             Topmost = true;
@@ -414,9 +412,9 @@ namespace drive_repair.ui.confirm_window
             string continue_view = (string)confirm_viewmodel.continue_process_context["continueView"];
 
             // inject button state
-            confirm_viewmodel.continue_process_context.Add("checkboxOneChecked", confirm_viewmodel._checkbox_one_checked);
-            confirm_viewmodel.continue_process_context.Add("checkboxTwoChecked", confirm_viewmodel._checkbox_two_checked);
-            confirm_viewmodel.continue_process_context.Add("dialogInstance", dialog_instance);
+            confirm_viewmodel.continue_process_context["checkboxOneChecked"] = confirm_viewmodel._checkbox_one_checked;
+            confirm_viewmodel.continue_process_context["checkboxTwoChecked"] = confirm_viewmodel._checkbox_two_checked;
+            confirm_viewmodel.continue_process_context["dialogInstance"] = dialog_instance;
 
             view_dispatch_event(continue_window, continue_view, confirm_viewmodel.continue_process_context);
 
@@ -459,8 +457,8 @@ namespace drive_repair.ui.confirm_window
             Dictionary<string, Object> third_action_parameters = (Dictionary<string, Object>)confirm_viewmodel.third_action_process_context["thirdActionParameters"];
 
             // As with continue, this adds into the stored parameter dictionary. A repeated click
-            // would find "dialogInstance" already present.
-            third_action_parameters.Add("dialogInstance", dialog_instance);
+            // replaces the "dialogInstance" entry already present.
+            third_action_parameters["dialogInstance"] = dialog_instance;
 
             view_dispatch_event(third_action_window, third_action_view, third_action_parameters);
         }
