@@ -142,18 +142,16 @@ namespace ShellExtension.WeldeRixContextMenu
                         // that drop-down.
                         if (last_submenu_pos == -1)
                         {
-                            menu.Items.Add(submenu);
+                            last_submenu_pos = menu.Items.Add(submenu);
                         }
                         else
                         {
                             ((menu.Items[last_submenu_pos]) as ToolStripMenuItem).DropDownItems.Add(new ToolStripSeparator());
                         }
-                        last_submenu_pos++;
                         break;
                     case "separator":
-                        // menu.Items[last_submenu_pos] is the submenu only if the submenu was the
-                        // first entry sent. Earlier top-level entries would sit at index 0 ahead
-                        // of it.
+                        // menu.Items[last_submenu_pos] is the submenu wherever it sits among the
+                        // top-level entries.
                         if (last_submenu_pos >= 0)
                         {
                             ((menu.Items[last_submenu_pos]) as ToolStripMenuItem).DropDownItems.Add(new ToolStripSeparator());
