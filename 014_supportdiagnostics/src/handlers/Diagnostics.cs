@@ -1458,8 +1458,8 @@ namespace support_diagnostics.handlers
     {
       // The writer is closed before the stream so its buffer is flushed into the still-open
       // stream.
-      moduleConfig.diagnosticLogFileWriter.Close();
-      moduleConfig.diagnosticLogFileStream.Close();
+      moduleConfig.diagnosticLogFileWriter?.Close();
+      moduleConfig.diagnosticLogFileStream?.Close();
     }
 
     private static void WriteDiagnosticLog(object logEntry)
