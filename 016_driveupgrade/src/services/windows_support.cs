@@ -44,7 +44,7 @@ namespace drive_upgrade.services
             SFGAO_CONTENTSMASK = 0x80000000,
             SFGAO_VALIDATE = 0x01000000,
             SFGAO_REMOVABLE = 0x02000000,
-            SFGAO_COMPRESSED = 0x02000000,
+            SFGAO_COMPRESSED = 0x04000000,
             SFGAO_STORAGE = 0x00000008,
             SFGAO_STORAGEANCESTOR = 0x00800000,
         };
