@@ -104,8 +104,12 @@ namespace Lanvanix
           {
             throw e;  // Server not found. など
           }
-          // Only 400 sets notFound; notAllowed is never set true here, and 403 is rethrown rather
-          // than returning false.
+          // 400 sets notFound and 403 sets notAllowed; both return false.
+          if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)  // 403 サーバーのホームフォルダと同じ場合に返される
+          {
+            notAllowed = true;
+            return false;
+          }
           if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.BadRequest)  // 400 削除対象のSync剤がない場合に返される
           {
             notFound = true;
