@@ -66,9 +66,9 @@ public static class AccessToken
     public static void update_config(System.Collections.Generic.Dictionary<string, object> appconfig)
     {
 
-        // The config lookup sits inside Debug.Assert, so a build without DEBUG drops the call and
-        // the path stays empty.
-        Debug.Assert(Lanvanix.Util.Utility.GetStringValue(appconfig, "daemon.sync.access.token.path", out accessTokenPath), "sync daemon not configured");
+        // The config lookup runs in every build; only the check of its result is debug-only.
+        bool configured = Lanvanix.Util.Utility.GetStringValue(appconfig, "daemon.sync.access.token.path", out accessTokenPath);
+        Debug.Assert(configured, "sync daemon not configured");
         try
         {
             reload();
