@@ -31,10 +31,12 @@ class ScheduleSync
 			if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
 			{
         // File Hydration disabled
+        e.Response.Close();
         return null;
 			}
 			else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
 			{
+  	    e.Response.Close();
   	    AccessToken.reload();
         accessToken = AccessToken.daemonAccessToken;
   	    // A second 401 here is not caught, so it reaches the caller.
