@@ -29,10 +29,12 @@ class ScheduleTrash
 			if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
 			{
         // File Hydration disabled
+        e.Response.Close();
         return null;
 			}
 			else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
 			{
+  	    e.Response.Close();
   	    AccessToken.reload();
         accessToken = AccessToken.daemonAccessToken;
   	    // An error on this retry is not caught.
