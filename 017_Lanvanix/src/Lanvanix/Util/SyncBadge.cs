@@ -31,10 +31,12 @@ namespace Lanvanix.Util
         if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
         {
           // File Hydration disabled
+          e.Response.Close();
           return null;
         }
         else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
         {
+          e.Response.Close();
           AccessToken.reload();
           accessToken = AccessToken.daemonAccessToken;
           // This retry sits outside the try, so any failure it meets is passed on.
@@ -70,10 +72,12 @@ namespace Lanvanix.Util
         if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
         {
           // File Hydration disabled
+          e.Response.Close();
           return null;
         }
         else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
         {
+          e.Response.Close();
           AccessToken.reload();
           accessToken = AccessToken.daemonAccessToken;
           return _GetSyncBadgeChanges(serverUrl, accessToken);
