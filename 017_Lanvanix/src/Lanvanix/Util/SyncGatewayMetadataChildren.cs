@@ -30,10 +30,12 @@ class SyncGatewayMetadataChildren
 			if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
 			{
         // File Hydration disabled
+        e.Response.Close();
         return null;
 			}
 			else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
 			{
+  	    e.Response.Close();
   	    AccessToken.reload();
         accessToken = AccessToken.daemonAccessToken;
   	    return _GatewayMetadataChildren(serverUrl, accessToken, localPath);
