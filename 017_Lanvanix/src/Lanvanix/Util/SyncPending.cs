@@ -29,10 +29,12 @@ class SyncPending
 			if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Forbidden)
 			{
         // File Hydration disabled
+        e.Response.Close();
         return null;
 			}
 			else if (((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.Unauthorized)
 			{
+  	    e.Response.Close();
   	    AccessToken.reload();
         accessToken = AccessToken.daemonAccessToken;
   	    // The retry is not guarded, so a second 401 throws.
