@@ -83,8 +83,19 @@ namespace InstallerCommon
                 //
                 return _dataFile;
             }
-            _dataFile = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<InstalledProgramData>(appConfig);
-            return _dataFile;
+            try
+            {
+                _dataFile = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<InstalledProgramData>(appConfig);
+            }
+            catch (ArgumentException)
+            {
+                return new InstalledProgramData();
+            }
+            catch (InvalidOperationException)
+            {
+                return new InstalledProgramData();
+            }
+            return _dataFile ?? new InstalledProgramData();
         }
 
     }
