@@ -84,10 +84,8 @@ namespace InstallerCommon
                 if (Directory.Exists(folder_path))
                 {
                     string[] cFolders = Directory.GetDirectories(folder_path);
-                    // GetDirectories returns full paths, so Path.Combine yields the subfolder path
-                    // itself.
                     foreach (string subfolder in cFolders)
-                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, subfolder)));
+                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, Path.GetFileName(subfolder))));
 
                     if (expand_subfolders)
                     {
@@ -133,7 +131,7 @@ namespace InstallerCommon
                 {
                     string[] cFolders = Directory.GetDirectories(longPath);
                     foreach (string subfolder in cFolders)
-                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, subfolder)));
+                        children_folders.Add(new FolderProcessing(Path.Combine(folder_path, Path.GetFileName(subfolder))));
 
                     if (expand_subfolders)
                     {
