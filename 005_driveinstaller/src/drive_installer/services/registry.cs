@@ -46,15 +46,14 @@ namespace drive_installer.services {
             SFGAO_FOLDER = 0x20000000,
             SFGAO_FILESYSTEM = 0x40000000,
             /// <summary>
-            /// Shares its value with SFGAO_CONTENTSMASK, as SFGAO_REMOVABLE does with
-            /// SFGAO_COMPRESSED, so when these values are formatted or parsed by name the two names
-            /// of a pair cannot be told apart.
+            /// Shares its value with SFGAO_CONTENTSMASK, so when these values are formatted or
+            /// parsed by name the two names cannot be told apart.
             /// </summary>
             SFGAO_HASSUBFOLDER = 0x80000000,
             SFGAO_CONTENTSMASK = 0x80000000,
             SFGAO_VALIDATE = 0x01000000,
             SFGAO_REMOVABLE = 0x02000000,
-            SFGAO_COMPRESSED = 0x02000000,
+            SFGAO_COMPRESSED = 0x04000000,
             SFGAO_STORAGE = 0x00000008,
             SFGAO_STORAGEANCESTOR = 0x00800000
         }
