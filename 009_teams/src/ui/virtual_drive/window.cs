@@ -189,10 +189,10 @@ namespace teams.ui.virtual_drive
                     services.windows_support.get_string_value(model, "virtualDriveMounted", out virtualDriveMounted);
 
                     object volumeInformation;
-                    bool vv = services.windows_support.get_object_value(model, "volumeInformation", out volumeInformation);
+                    bool has_volume_information = services.windows_support.get_object_value(model, "volumeInformation", out volumeInformation);
                     // The volume list is applied only when the model has one. Any value other than
                     // an ArrayList throws on the cast.
-                    if (vv)
+                    if (has_volume_information)
                     {
                         new_window.SetModelVirtualDrive((ArrayList)volumeInformation, virtualDriveMounted);
                     }
@@ -271,8 +271,8 @@ namespace teams.ui.virtual_drive
                     services.windows_support.get_string_value(patch_model, "virtualDriveMounted", out virtualDriveMounted);
 
                     object volumeInformation;
-                    bool vv = services.windows_support.get_object_value(patch_model, "volumeInformation", out volumeInformation);
-                    if (vv)
+                    bool has_volume_information = services.windows_support.get_object_value(patch_model, "volumeInformation", out volumeInformation);
+                    if (has_volume_information)
                     {
                         window.SetModelVirtualDrive((ArrayList)volumeInformation, virtualDriveMounted);
                     }
