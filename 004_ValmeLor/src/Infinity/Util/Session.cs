@@ -201,13 +201,13 @@ namespace Infinity.Util
                 Dictionary<string, object> dictV = null;
                 if (Utility.GetDictValuesObject(dict, "userAuthorization", out dictV))
                 {
-                    string tmp = null;
-                    Utility.GetStringValue(dictV, "refreshToken", out tmp);
-                    string tmp2 = null;
-                    Utility.GetStringValue(dictV, "accessToken", out tmp2);
+                    string refreshToken = null;
+                    Utility.GetStringValue(dictV, "refreshToken", out refreshToken);
+                    string accessToken = null;
+                    Utility.GetStringValue(dictV, "accessToken", out accessToken);
                     user_authorization = new UserAuthorization();
-                    user_authorization.refreshToken = tmp;
-                    user_authorization.accessToken = tmp2;
+                    user_authorization.refreshToken = refreshToken;
+                    user_authorization.accessToken = accessToken;
                 }
                 dictV = null;
                 if (Utility.GetDictValuesObject(dict, "oxygenUser", out dictV))
