@@ -94,8 +94,8 @@ namespace ShellExtension.driver
 
             try
             {
-                var done_processing = true;
-                while (done_processing)
+                var more_remains = true;
+                while (more_remains)
                 {
                     // catch up on notifications in priority of longest first
                     SortedDictionary<string, string> directory_items = new SortedDictionary<string, string>(new SortLongestPath());
@@ -142,7 +142,7 @@ namespace ShellExtension.driver
                     // most recent trip through the loop, run another cycle.
                     if (notify_explorer_dict.count() == 0)
                     {
-                        done_processing = false;
+                        more_remains = false;
                     }
                 }
             }

@@ -116,8 +116,8 @@ namespace ShellExtension.driver
         {
             try
             {
-                var done_processing = true;
-                while (done_processing)
+                var more_remains = true;
+                while (more_remains)
                 {
                     // swap active queue for a new queue allowing more requests to queue.
                     // We don't suppress duplicate requests at this point.
@@ -158,7 +158,7 @@ namespace ShellExtension.driver
                     {
                         if (request_queue.count() == 0)
                         {
-                            done_processing = false;
+                            more_remains = false;
                             processing_thread_required = true;
                         }
                     }
