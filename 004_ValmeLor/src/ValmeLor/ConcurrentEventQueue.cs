@@ -12,21 +12,18 @@ public class ConcurrentEventQueue {
     private ConcurrentQueue<KeyValuePair<long, object>> _queue;
     private ConcurrentDictionary<long, object> _lookupDict;
     private int _capacity;
-    private int _dequeuedCount; // Track dequeued items
     private readonly object _capacityLock = new object();
 
     public ConcurrentEventQueue() {
         _queue = new ConcurrentQueue<KeyValuePair<long, object>>();
         _lookupDict = new ConcurrentDictionary<long, object>();
         _capacity = Int32.MaxValue;
-        _dequeuedCount = 0;
     }
 
     public ConcurrentEventQueue(int capacity) {
         _queue = new ConcurrentQueue<KeyValuePair<long, object>>();
         _lookupDict = new ConcurrentDictionary<long, object>();
         _capacity = capacity;
-        _dequeuedCount = 0;
     }
 
     public object get(long key) {
@@ -65,9 +62,6 @@ public class ConcurrentEventQueue {
         value = null;
 
         while (_queue.TryDequeue(out var item)) {
-            // increment on every dequeue
-            Interlocked.Increment(ref _dequeuedCount);
-
             if (_lookupDict.TryGetValue(item.Key, out var lookupValue)) {
                 key = item.Key;
                 value = lookupValue;
@@ -82,7 +76,6 @@ public class ConcurrentEventQueue {
         lock (_capacityLock) {
             _queue = new ConcurrentQueue<KeyValuePair<long, object>>();
             _lookupDict.Clear();
-            _dequeuedCount = 0;
         }
     }
 

@@ -63,8 +63,6 @@ namespace ShellExtension.driver
             {
                 try
                 {
-                    processing_thread_required = false;
-
                     Thread threadDownload = new Thread(_process_download);
                     threadDownload.Start();
                 }

@@ -71,8 +71,6 @@ namespace ShellExtension.driver
             {
                 try
                 {
-                    // Cleared before Start so concurrent callers do not start a second worker.
-                    processing_thread_required = false;
                     Thread worker = new Thread(_process_offload);
                     worker.Start();
                 }

@@ -91,7 +91,6 @@ namespace ShellExtension.driver
             {
                 try
                 {
-                    processing_thread_required = false;
                     System.Threading.Thread _processing_thread = new System.Threading.Thread(new System.Threading.ThreadStart(_process_refresh));
                     _processing_thread.Start();
                 }
