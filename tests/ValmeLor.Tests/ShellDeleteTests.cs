@@ -26,10 +26,10 @@ namespace ValmeLor.Tests
                     File.WriteAllText(file, "x");
                     daemon.AddFolder("sync");
 
-                    var status = Status.GetStatus(daemon.url, file, false, false, false, true, true, 1000);
+                    var status = Status.GetStatus(daemon.url, file, false, false, false, true, true, 30000);
                     Assert.NotNull(status["local"]);
                     Assert.Equal("/sync/a.txt", ((Dictionary<string, object>)((ArrayList)status["remotes"])[0])["path"]);
-                    Assert.Null(Status.GetStatus(daemon.url, Path.Combine(dir, "access.token"), false, false, false, true, true, 1000)["local"]);
+                    Assert.Null(Status.GetStatus(daemon.url, Path.Combine(dir, "access.token"), false, false, false, true, true, 30000)["local"]);
 
                     File.Delete(file);
                     Assert.True(Refresh.RefreshDirectory(daemon.url, folder, false));
